@@ -1,0 +1,74 @@
+using System.Drawing;
+using System.Drawing.Imaging;
+using PdfSharp.Drawing;
+using PridaRen;
+using Xunit;
+
+namespace PridaRen.Tests
+{
+    public class PdfTests
+    {
+        private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pridaren-" + Guid.NewGuid())).FullName;
+
+        private string NewPdf(string name, int pages)
+        {
+            string file = Path.Combine(dir, name);
+            var pdf = PDF.GetNewPDF(file);
+            for (int i = 0; i < pages; i++) pdf.AddNewPage();
+            pdf.Close();
+            return file;
+        }
+
+        [Fact]
+        public void CompletePdfMergesAttachesAndWritesFacturXMetadata()
+        {
+            string main = NewPdf("facture.pdf", 1);
+            string xml = Path.Combine(dir, "factur-x.xml");
+            File.WriteAllText(xml, "<rsm:CrossIndustryInvoice xmlns:rsm=\"urn:x\"/>");
+            Assert.True(PDF.CompletePDF(main, true, "Facture F001", "Velbetor", "Facture client", "", "PridaRen", [NewPdf("cgv.pdf", 2)], [xml], true));
+
+            using var doc = UglyToad.PdfPig.PdfDocument.Open(main);
+            Assert.Equal(3, doc.NumberOfPages);
+            Assert.Equal("Facture F001", doc.Information.Title);
+            Assert.Equal("Velbetor", doc.Information.Author);
+            Assert.Equal("Facture client", doc.Information.Subject);
+            Assert.True(doc.Advanced.TryGetEmbeddedFiles(out var files));
+            Assert.Equal("factur-x.xml", files[0].Name);
+            Assert.Equal(File.ReadAllBytes(xml), files[0].Bytes.ToArray());
+            Assert.True(doc.TryGetXmpMetadata(out var xmp));
+            Assert.Contains("<fx:DocumentFileName>factur-x.xml</fx:DocumentFileName>", System.Text.Encoding.UTF8.GetString(xmp.GetXmlBytes().ToArray()));
+            Assert.False(PDF.CompletePDF(Path.Combine(dir, "absent", "x.pdf"), false, "", "", "", "", "", null, null));
+        }
+
+        [Fact]
+        public void MergePdfFilesAppendsPages()
+        {
+            string main = NewPdf("a.pdf", 1);
+            PDF.MergePDFFiles(main, [NewPdf("b.pdf", 2), Path.Combine(dir, "absent.pdf"), NewPdf("c.pdf", 1)]);
+            using var doc = UglyToad.PdfPig.PdfDocument.Open(main);
+            Assert.Equal(4, doc.NumberOfPages);
+        }
+
+        [Fact]
+        public void PageImageToPng()
+        {
+            using var bitmap = new Bitmap(4, 3);
+            bitmap.SetPixel(1, 1, Color.Red);
+            var png = new MemoryStream();
+            bitmap.Save(png, ImageFormat.Png);
+            string file = Path.Combine(dir, "image.pdf");
+            var doc = new PdfSharp.Pdf.PdfDocument();
+            using (var gfx = XGraphics.FromPdfPage(doc.AddPage()))
+                gfx.DrawImage(XImage.FromStream(new MemoryStream(png.ToArray())), 10, 10, 40, 30);
+            doc.Save(file);
+
+            string output = Path.Combine(dir, "page.png");
+            PDF.ConvertPdfPageToImage(file, 1, output);
+            using var image = new Bitmap(output);
+            Assert.Equal(ImageFormat.Png.Guid, image.RawFormat.Guid);
+            Assert.Equal((4, 3), (image.Width, image.Height));
+            Assert.Equal(Color.Red.ToArgb(), image.GetPixel(1, 1).ToArgb());
+            Assert.Throws<ArgumentOutOfRangeException>(() => PDF.ConvertPdfPageToImage(file, 2, output));
+        }
+    }
+}
