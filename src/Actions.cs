@@ -1,5 +1,3 @@
-using LANDEVIK_Polymnie_Classes.Class;
-using LANDEVIK_Polymnie_Classes.function.datas;
 using System;
 using System.Data;
 using System.Diagnostics;
@@ -15,7 +13,6 @@ using Microsoft.Web.Administration;
 using MimeKit;
 using System.Drawing;
 using static System.Net.Mime.MediaTypeNames;
-using static LANDEVIK_Polymnie_Classes.Class.Server;
 using System.Security.Policy;
 using System.Drawing.Imaging;
 using Path = System.IO.Path;

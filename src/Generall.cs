@@ -885,9 +885,9 @@ namespace PridaRen
             {
                 if (colorname == "") colorname = defaultColor;
                 if (colorname.Contains(';')) colorname = colorname.Split(";")[0];
-                if (IsNumeric(colorname))
+                if (int.TryParse(colorname, out int argb))
                 {
-                    return Color.FromArgb(int.Parse(colorname));
+                    return Color.FromArgb(argb);
                 }
                 else
                 {

@@ -123,7 +123,7 @@ namespace PridaRen
                         var sent = imapClient.GetFolder(MailKit.SpecialFolder.Sent);
                         var seen = MailKit.MessageFlags.Seen;
                         // The copy is stored with the Seen flag so it does not show as unread.
-                        sent.Append(msg, seen);
+                        sent.Append(new MailKit.AppendRequest(msg, seen));
                         imapClient.Disconnect(true);
                     }
                     catch (Exception ex)

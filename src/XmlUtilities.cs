@@ -60,7 +60,7 @@ namespace PridaRen
             xml.Save(writer);
             writer.Close();
             var xmlFile = File.ReadAllText(filePath);
-            var xmlFile2 = xmlFile[(xmlFile.IndexOf("\r\n") + 2)..];
+            var xmlFile2 = xmlFile[(xmlFile.IndexOf(Environment.NewLine) + Environment.NewLine.Length)..];
             File.Delete(filePath);
             return xmlFile2;
         }
