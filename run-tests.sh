@@ -2,10 +2,21 @@
 # Installs what the tests need, starts the stand-ins and servers on 127.0.0.1, builds and runs all tests.
 set -u
 cd "$(dirname "$0")"
+here=$(pwd)
 
 packages="libgdiplus fonts-dejavu-core"
 if ! dpkg -s $packages >/dev/null 2>&1; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $packages >/dev/null
 fi
 
-dotnet test tests/PridaRen.Tests
+dotnet build tests/PridaRen.Tests -v q -nologo || exit 1
+dotnet build stubs/SqlServer -v q -nologo || exit 1
+
+# SQL Server stand-in
+export PRIDAREN_SQL_PORT=14330 PRIDAREN_SQL_DATA=$(mktemp -d)
+dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll > "$PRIDAREN_SQL_DATA/server.log" 2>&1 &
+pids=$!
+trap 'kill $pids 2>/dev/null' EXIT
+for i in $(seq 50); do (echo > /dev/tcp/127.0.0.1/$PRIDAREN_SQL_PORT) 2>/dev/null && break; sleep 0.2; done
+
+dotnet test tests/PridaRen.Tests --no-build

@@ -82,7 +82,7 @@ namespace PridaRen
 
             string sql = $"SELECT UTILISATEUR FROM POLYCONFIG3 WHERE UTILISATEUR = '{userSql}' AND PARAMETRE = 'General'";
 
-            if (General.Pold.GetDataScalar(sql, false) == System.DBNull.Value)
+            if (General.Pold.GetDataScalar(sql, false) == null)
             {
                 sql = $"INSERT POLYCONFIG3(UTILISATEUR, PARAMETRE, XML) SELECT '{userSql}','General','{config.InnerXml.Replace("'", "''")}'";
             }

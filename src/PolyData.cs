@@ -595,10 +595,11 @@ public class PolyData
             i.ReadOnly = false;
             s = s[9..];
             // The name after "polydata_" is parsed here. For "polydata_cumul_MONTANT", s is
-            // "cumul_montant", the source is "montant" and the sum runs from the first row down.
+            // "cumul_montant", the source is "montant", the total goes into the column itself and the
+            // sum runs from the first row down.
             // Any other seven-character prefix is skipped the same way, and the sum runs from the
             // last row up.
-            FillPolyDataCumul(dt, s[((s.StartsWith("cumul_") ? 6 : 7))..], s, !s.StartsWith("cumul_"));
+            FillPolyDataCumul(dt, s[((s.StartsWith("cumul_") ? 6 : 7))..], i.ColumnName, !s.StartsWith("cumul_"));
             i.ReadOnly = true;
         }
     }

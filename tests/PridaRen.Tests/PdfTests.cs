@@ -72,3 +72,45 @@ namespace PridaRen.Tests
         }
     }
 }
+
+namespace PridaRen.Tests
+{
+    public class PolyReportTests
+    {
+        [Fact]
+        public void ReportGivesOnePagePerRow()
+        {
+            var pold = Db.Create();
+            pold.ExecuteQuery("INSERT TIERS(DESIGNATION, SMTP) SELECT 'Dupont', 'Paris' UNION ALL SELECT 'Martin', 'Lyon'");
+            pold.ExecuteQuery("INSERT POLYREPORT(ID, XML) SELECT 'clients', '<sql>SELECT DESIGNATION, SMTP FROM TIERS</sql>"
+                + "<object LEFT=\"40\" TOP=\"60\" WIDTH=\"300\" HEIGHT=\"20\" SIZE=\"12\" BACKCOLOR=\"LightGray\" VALUE=\"Client : {DESIGNATION}\" />"
+                + "<object LEFT=\"40\" TOP=\"90\" WIDTH=\"300\" HEIGHT=\"20\" FORECOLOR=\"0.0.255\" VALUE=\"{SMTP}\" />'");
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pridaren-" + Guid.NewGuid())).FullName;
+            string pdf = Path.Combine(dir, "clients.pdf");
+
+            var report = new PolyReport(pold.ConnectionString, pdf);
+            var progress = new List<int>();
+            report.ProgressChanged += (_, p) => progress.Add(p);
+            Assert.Equal(pdf, report.Load("clients", "", ""));
+            Assert.Equal([50, 100], progress);
+            using (var doc = UglyToad.PdfPig.PdfDocument.Open(pdf))
+            {
+                Assert.Equal(2, doc.NumberOfPages);
+                Assert.Contains("Client : Dupont", doc.GetPage(1).Text);
+                Assert.Contains("Paris", doc.GetPage(1).Text);
+                Assert.Contains("Lyon", doc.GetPage(2).Text);
+            }
+
+            Assert.Equal("NoData", new PolyReport(pold.ConnectionString, pdf).Load("clients", "DESIGNATION = 'Personne'", ""));
+            string fusion = Path.Combine(dir, "fusion.pdf");
+            File.Copy(pdf, fusion);
+            new PolyReport(pold.ConnectionString, pdf).Load("clients", "DESIGNATION = 'Martin'", fusion + General.SepLine + fusion);
+            using (var doc = UglyToad.PdfPig.PdfDocument.Open(pdf))
+            {
+                Assert.Equal(5, doc.NumberOfPages);
+                Assert.Contains("Martin", doc.GetPage(1).Text);
+                Assert.Contains("Dupont", doc.GetPage(2).Text);
+            }
+        }
+    }
+}
