@@ -753,9 +753,8 @@ public class PolyData
         while (sqlScript.IndexOf(sep, StringComparison.Ordinal) > 0)
         {
             ExecuteQuery(sqlScript[..sqlScript.IndexOf(sep, StringComparison.Ordinal)]);
-            // The skip of 6 is the length of sep only when Environment.NewLine is two characters:
-            // 2 + "GO" + 2.
-            sqlScript = sqlScript[(sqlScript.IndexOf(sep, StringComparison.Ordinal) + 6)..];
+            // The separator itself is skipped: NewLine + "GO" + NewLine.
+            sqlScript = sqlScript[(sqlScript.IndexOf(sep, StringComparison.Ordinal) + sep.Length)..];
         }
 
         ExecuteQuery("EXEC Sys_Security");
