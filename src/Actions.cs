@@ -96,7 +96,7 @@ namespace PridaRen
                         case "envoyer par mail":
                             // With MAIL_DISPATCH the whole result goes as one file attachment to
                             // the parameter recipients; otherwise each result row is its own mail.
-                            if (!(bool)General.Isnull(drp["MAIL_DISPATCH"], false))
+                            if ((bool)General.Isnull(drp["MAIL_DISPATCH"], false))
                             {
                                 General.SaveDataTableToFile(dt, fileName, (bool)General.Isnull(drp["FILE_APPEND"], false), (bool)General.Isnull(drp["FILE_HEADER"], false), drp["FILE_SEPARATOR"].ToString() ?? "", false, drp["FILE_ENCODING"].ToString());
                                 QuerySendMail(drp, [fileName]);
