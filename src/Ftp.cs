@@ -27,7 +27,7 @@ namespace PridaRen
                 client.Disconnect();
 
                 if (ret.Length > 0)
-                    ret = ret[..^2];
+                    ret = ret[..^Environment.NewLine.Length];
 
                 return ret;
             }
