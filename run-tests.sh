@@ -13,6 +13,7 @@ id pridaren >/dev/null 2>&1 || useradd -m pridaren
 
 dotnet build tests/PridaRen.Tests -v q -nologo || exit 1
 dotnet build stubs/SqlServer -v q -nologo || exit 1
+dotnet build stubs/DataService -v q -nologo || exit 1
 pids=""
 trap 'kill $pids 2>/dev/null' EXIT
 wait_port() { for i in $(seq 50); do (echo > /dev/tcp/127.0.0.1/$1) 2>/dev/null && return; sleep 0.2; done; }
@@ -54,6 +55,16 @@ pids="$pids $!"
 /usr/bin/python3 stubs/mail/smtp.py $PRIDAREN_SMTP_PORT "$mail" > "$mail/smtp.log" 2>&1 &
 pids="$pids $!"
 
+# Data service stand-in (stubs/DataService) on 127.0.0.1:5080, also serving the update data of the fixed
+# host sequoia-updates.example, mapped to 127.0.0.1, over HTTPS on 443
+certificate sequoia-updates.example DNS:sequoia-updates.example
+grep -q " sequoia-updates.example" /etc/hosts || echo "127.0.0.1 sequoia-updates.example" >> /etc/hosts
+export PRIDAREN_DATASERVICE_URL=http://127.0.0.1:5080 PRIDAREN_UPDATES_DIR=$(mktemp -d)
+export PRIDAREN_DATASERVICE_CS="data source=127.0.0.1,$PRIDAREN_SQL_PORT;initial catalog=DATASERVICE;user id=dbo;password=pw;Encrypt=False"
+Kestrel__Certificates__Default__Path="$certs/sequoia-updates.example.crt" Kestrel__Certificates__Default__KeyPath="$certs/sequoia-updates.example.key" \
+  dotnet stubs/DataService/bin/Debug/net10.0/DataService.dll --urls "$PRIDAREN_DATASERVICE_URL;https://127.0.0.1:443" > "$PRIDAREN_UPDATES_DIR.log" 2>&1 &
+pids="$pids $!"
+
 # FTP server (stubs/ftp): user pridaren, whose home the tests fill
 export PRIDAREN_FTP_USER=pridaren PRIDAREN_FTP_PASSWORD=ftp-secret PRIDAREN_FTP_HOME=/home/pridaren
 echo "pridaren:$PRIDAREN_FTP_PASSWORD" | chpasswd
@@ -62,5 +73,5 @@ pkill -x vsftpd 2>/dev/null
 vsftpd "$here/stubs/ftp/vsftpd.conf" &
 pids="$pids $!"
 
-for port in $PRIDAREN_SQL_PORT $PRIDAREN_SMTP_PORT $PRIDAREN_IMAP_PORT 21 8089; do wait_port $port; done
+for port in $PRIDAREN_SQL_PORT $PRIDAREN_SMTP_PORT $PRIDAREN_IMAP_PORT 21 8089 5080 443; do wait_port $port; done
 dotnet test tests/PridaRen.Tests --no-build

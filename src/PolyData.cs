@@ -666,7 +666,7 @@ public class PolyData
             if (dr.Table.ExtendedProperties["TableMain"] is not DataTable dt) return "";
             var whereClause = " WHERE ";
             foreach (DataColumn i in dt.PrimaryKey)
-                whereClause = whereClause + "[" + i.ColumnName + "]" + General.ProtoTypedata(i, dr[i.ColumnName, dr.RowState == DataRowState.Added ? DataRowVersion.Proposed : DataRowVersion.Original], false) + " AND ";
+                whereClause = whereClause + "[" + i.ColumnName + "]" + General.ProtoTypedata(i, dr[i.ColumnName, dr.RowState == DataRowState.Added ? DataRowVersion.Current : DataRowVersion.Original], false) + " AND ";
             // A main table with no primary key yields "", and callers treat that as NoPrimaryKey.
             if (whereClause == " WHERE ") return "";
             // Removes the final " AND ", which is 5 characters.

@@ -20,9 +20,9 @@ namespace PridaRen.Tests
             }
         }
 
-        public static PolyData Create(string user = "dbo")
+        public static PolyData Create(string user = "dbo", string name = null)
         {
-            string name = "T" + Guid.NewGuid().ToString("N")[..12];
+            name ??= "T" + Guid.NewGuid().ToString("N")[..12];
             var pold = new PolyData(Server, name, user, "pw", false);
             foreach (var batch in Regex.Split(File.ReadAllText(SchemaFile), @"^GO\s*$", RegexOptions.Multiline))
                 if (batch.Trim() != "" && pold.ExecuteQuery(batch) == -2) throw new Exception(pold.LastError + "\n" + batch);
