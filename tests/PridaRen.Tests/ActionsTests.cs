@@ -21,11 +21,12 @@ namespace PridaRen.Tests
             return General.GetXmlElementFromString($"<action>{writer.ToString().Replace("DocumentElement", "actionlist")}</action>");
         }
 
-        private static string Query(string sql, string type, string file, bool header = false, bool append = false, string separator = ";", string root = "", string child = "", bool schema = false)
-            => string.Join(General.SepPgColumn, "titre", sql, "", type, file, "utf8", header, append, separator, root, child, schema);
+        private static string Query(string sql, string type, string file, bool header = false, bool append = false, string separator = ";", string root = "", string child = "", bool schema = false,
+            bool dispatch = false, string mailTo = "", string subject = "")
+            => string.Join(General.SepPgColumn, "titre", sql, "", type, file, "utf8", header, append, separator, root, child, schema, "", "", dispatch, mailTo, "", "", subject, "Ci-joint");
 
-        private static string Report(string id, string filter, string dispatch, string type, string pdfName)
-            => string.Join(General.SepPgColumn, new[] { id, filter, dispatch, "", type }.Concat(Enumerable.Repeat("", 8)).Append(pdfName));
+        private static string Report(string id, string filter, string dispatch, string type, string pdfName, string email = "", string subject = "")
+            => string.Join(General.SepPgColumn, new[] { id, filter, dispatch, "", type }.Concat(Enumerable.Repeat("", 5)).Concat([email, "", "", pdfName, subject, "Votre relevé"]));
 
         [Fact]
         public void ActionListRunsQueriesToFiles()
@@ -95,6 +96,38 @@ namespace PridaRen.Tests
             const string message = "Le paramétrage de votre requête doit comporter au moins 5 Colonnes";
             Assert.Equal(message, pold.GetDataScalar("SELECT ANCIENNE_VALEUR FROM SYS_JOURNAL_EVT WHERE NOM_CHAMP = 'CALNEMEX_Services'"));
             Assert.EndsWith(message + "\n", File.ReadAllText(log));
+        }
+
+        [Fact]
+        public void ActionsSendMail()
+        {
+            MailTests.Settings("vendeur@mail.test");
+            var pold = Db.Create();
+            string tag = Guid.NewGuid().ToString("N")[..8];
+            pold.ExecuteQuery($"INSERT TIERS(DESIGNATION, SMTP, IMAP, SMTP_NAME, SMTP_SIGNATURE) SELECT 'client@mail.test', 'copie@mail.test', '', 'Relance {tag}', 'Votre facture'");
+            pold.ExecuteQuery("INSERT POLYREPORT(ID, XML) SELECT 'fiche', '<sql>SELECT DESIGNATION FROM TIERS</sql><object LEFT=\"40\" TOP=\"60\" VALUE=\"{DESIGNATION}\" />'");
+            string sql = "SELECT DESIGNATION, SMTP, IMAP, SMTP_NAME, SMTP_SIGNATURE FROM TIERS";
+            var actions = new Actions(pold, true);
+            actions.Action(List(
+                ("Requête", "", Query(sql, "envoyer par mail", ""), false),
+                ("Requête", "", Query(sql, "envoyer par mail", Path.Combine(dir, "export.csv"), dispatch: true, mailTo: "compta@mail.test", subject: "Export " + tag), false),
+                ("Requête", "", Query(sql, "fichier texte", Path.Combine(dir, "texte.csv"), mailTo: "compta@mail.test", subject: "Texte " + tag), false)), []);
+
+            var (message, _) = Assert.Single(MailTests.Find("client@mail.test", "Relance " + tag));
+            Assert.Equal(("copie@mail.test", "Votre facture"), (message.Cc.Mailboxes.Single().Address, message.TextBody.Trim()));
+            Assert.Equal("export.csv", Assert.Single(MailTests.Find("compta@mail.test", "Export " + tag)).Message.Attachments.Single().ContentDisposition.FileName);
+            Assert.Equal("texte.csv", Assert.Single(MailTests.Find("compta@mail.test", "Texte " + tag)).Message.Attachments.Single().ContentDisposition.FileName);
+
+            string previous = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = dir;
+            try
+            {
+                var row = TablesDefinition.GetActionListDt().Rows.Add("PolyReport", "", Report("fiche", "", "", "Envoi par mail", "Relevé", "client@mail.test", "Relevé " + tag));
+                Assert.Equal("OK", actions.ActionPolyReport(row, []));
+            }
+            finally { Environment.CurrentDirectory = previous; }
+            Assert.Equal(@"temp\Relevé.pdf", Assert.Single(MailTests.Find("client@mail.test", "Relevé " + tag)).Message.Attachments.Single().ContentDisposition.FileName);
+            Assert.Equal(0, pold.GetDataScalar("SELECT COUNT(*) FROM SYS_JOURNAL_EVT"));
         }
     }
 }

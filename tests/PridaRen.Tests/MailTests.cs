@@ -16,7 +16,7 @@ namespace PridaRen.Tests
         private static readonly int SmtpPort = int.Parse(Environment.GetEnvironmentVariable("PRIDAREN_SMTP_PORT") ?? "2525");
         private static readonly int ImapPort = int.Parse(Environment.GetEnvironmentVariable("PRIDAREN_IMAP_PORT") ?? "993");
 
-        private static void Settings(string sender)
+        internal static void Settings(string sender)
         {
             General.SmtpServer = General.ImapServer = "127.0.0.1";
             General.SmtpPort = SmtpPort;
@@ -26,7 +26,7 @@ namespace PridaRen.Tests
             General.SmtpName = "Service vente";
         }
 
-        private static List<(MimeMessage Message, MessageFlags? Flags)> Find(string user, string subject, bool sent = false)
+        internal static List<(MimeMessage Message, MessageFlags? Flags)> Find(string user, string subject, bool sent = false)
         {
             using var imap = new ImapClient();
             imap.Connect("127.0.0.1", ImapPort, true);
