@@ -9,6 +9,7 @@ namespace SqlServerStandIn
 {
     public static class Program
     {
+        public static readonly bool Log = Environment.GetEnvironmentVariable("PRIDAREN_SQL_LOG") == "1";
         public static string DataFolder = Path.GetFullPath(Environment.GetEnvironmentVariable("PRIDAREN_SQL_DATA") ?? "sqldata");
 
         public static void Main()
@@ -47,11 +48,18 @@ namespace SqlServerStandIn
                             break;
                         case 0x01: // SQL batch
                             int headers = BitConverter.ToInt32(message, 0);
-                            session.Run(Encoding.Unicode.GetString(message, headers, message.Length - headers), null, reply, false);
+                            session.Notify = ReadNotification(message);
+                            session.Run(Encoding.Unicode.GetString(message, headers, message.Length - headers), null, reply, null);
                             break;
                         case 0x03: // RPC
                             var rpc = new RpcReader(message);
-                            session.Run(rpc.Statement, rpc.Parameters, reply, true);
+                            session.Notify = ReadNotification(message);
+                            session.Run(rpc.Statement, rpc.Parameters, reply, rpc.Outputs);
+                            break;
+                        case 0x0E: // transaction manager: begin, commit, rollback (statements are not held back)
+                            int request = BitConverter.ToUInt16(message, BitConverter.ToInt32(message, 0));
+                            reply.Transaction(request == 5 ? 8 : request == 7 ? 9 : 10);
+                            reply.Done(0, 0, 0);
                             break;
                         case 0x06: // attention
                             reply.Done(0x20, 0, 0);
@@ -69,6 +77,25 @@ namespace SqlServerStandIn
                 session?.Dispose();
                 client.Close();
             }
+        }
+
+        /// <summary>
+        /// The query notification header of ALL_HEADERS: the id to send back and the service to send it to.
+        /// </summary>
+        private static (string Id, string Service)? ReadNotification(byte[] m)
+        {
+            int end = BitConverter.ToInt32(m, 0);
+            for (int at = 4; at < end; at += BitConverter.ToInt32(m, at))
+            {
+                if (BitConverter.ToUInt16(m, at + 4) != 1) continue;
+                int idLength = BitConverter.ToUInt16(m, at + 6);
+                string id = Encoding.Unicode.GetString(m, at + 8, idLength);
+                string deployment = Encoding.Unicode.GetString(m, at + 10 + idLength, BitConverter.ToUInt16(m, at + 8 + idLength));
+                // Service="name";Local Database="database"
+                var service = System.Text.RegularExpressions.Regex.Match(deployment, "service=\"?([^\";]+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Groups[1].Value;
+                return (id, service);
+            }
+            return null;
         }
 
         private static string ReadLoginString(byte[] login, int at)
@@ -128,6 +155,7 @@ namespace SqlServerStandIn
         private int at;
         public string Statement;
         public Dictionary<string, object> Parameters = new(StringComparer.OrdinalIgnoreCase);
+        public List<(int Ordinal, string Name)> Outputs = new();
 
         public RpcReader(byte[] message)
         {
@@ -140,6 +168,7 @@ namespace SqlServerStandIn
             {
                 string name = Encoding.Unicode.GetString(b, at + 1, b[at] * 2);
                 at += 1 + b[at] * 2 + 1;
+                if ((b[at - 1] & 1) != 0) Outputs.Add((values.Count, name));
                 values.Add((name, ReadValue()));
             }
             Statement = (string)values[0].Item2;

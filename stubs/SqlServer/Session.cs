@@ -37,20 +37,34 @@ namespace SqlServerStandIn
             var cn = new SqliteConnection($"Data Source={Path.Combine(Program.DataFolder, database.ToLowerInvariant() + ".db")};Default Timeout=30");
             cn.Open();
             Exec(cn, "PRAGMA journal_mode=WAL; CREATE TABLE IF NOT EXISTS __routines(NAME TEXT PRIMARY KEY COLLATE NOCASE, PARAMS TEXT, BODY TEXT);" +
-                     "CREATE TABLE IF NOT EXISTS sys_databases(name NVARCHAR COLLATE NOCASE, is_broker_enabled BIT);" +
+                     "CREATE TABLE IF NOT EXISTS sys_databases(name NVARCHAR COLLATE NOCASE, database_id INT, is_broker_enabled BIT);" +
                      "CREATE TABLE IF NOT EXISTS sys_database_role_members(ROLE NVARCHAR COLLATE NOCASE, MEMBER NVARCHAR COLLATE NOCASE);" +
                      "CREATE TABLE IF NOT EXISTS sys_database_permissions(PERMISSION_NAME NVARCHAR, GRANTEE NVARCHAR COLLATE NOCASE, OBJECT_NAME NVARCHAR);" +
-                     "DELETE FROM sys_databases;");
-            foreach (var f in Directory.GetFiles(Program.DataFolder, "*.db"))
-                Exec(cn, "INSERT INTO sys_databases VALUES (@n, 0)", ("@n", Path.GetFileNameWithoutExtension(f)));
+                     "CREATE TABLE IF NOT EXISTS sys_services(name NVARCHAR COLLATE NOCASE); CREATE TABLE IF NOT EXISTS sys_service_queues(name NVARCHAR COLLATE NOCASE);" +
+                     "CREATE TABLE IF NOT EXISTS sys_database_principals(name NVARCHAR COLLATE NOCASE, type NVARCHAR);");
+            RefreshDatabases(cn);
             cn.CreateFunction("USER_NAME", () => User);
             cn.CreateFunction("GETDATE", () => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"), false);
+            cn.CreateFunction("OBJECT_ID", (string name, string type) => Scalar(cn, "SELECT 1 FROM sys_service_queues WHERE name = @n", ("@n", name)), false);
             cn.CreateFunction("PR_LEFT", (string text, long n) => text?[..(int)Math.Min(n, text.Length)]);
             cn.CreateFunction("IDENT_CURRENT", (string table) => Scalar(cn, "SELECT seq FROM sqlite_sequence WHERE name = @t COLLATE NOCASE", ("@t", table)), false);
             using (var cmd = new SqliteCommand("SELECT NAME, PARAMS, BODY FROM __routines WHERE PARAMS IS NOT NULL", cn))
             using (var r = cmd.ExecuteReader())
                 while (r.Read()) RegisterFunction(cn, r.GetString(0), r.GetString(1), r.GetString(2));
             return cn;
+        }
+
+        /// <summary>
+        /// sys.databases: one row per database file; the broker is on where a NAME.broker file is.
+        /// </summary>
+        private void RefreshDatabases(SqliteConnection cn)
+        {
+            Exec(cn, "DELETE FROM sys_databases");
+            var files = Directory.GetFiles(Program.DataFolder, "*.db").Order().ToList();
+            for (int i = 0; i < files.Count; i++)
+                Exec(cn, "INSERT INTO sys_databases VALUES (@n, @i, @b)", ("@n", Path.GetFileNameWithoutExtension(files[i])), ("@i", i + 5),
+                    ("@b", File.Exists(Path.ChangeExtension(files[i], ".broker"))));
+            cn.CreateFunction("DB_ID", () => 5 + files.IndexOf(Path.Combine(Program.DataFolder, Database.ToLowerInvariant() + ".db")));
         }
 
         private static void Exec(SqliteConnection cn, string sql, params (string, object)[] ps)
@@ -98,9 +112,13 @@ namespace SqlServerStandIn
         /// <summary>
         /// Runs a batch (or an sp_executesql call) and writes its results and DONE tokens.
         /// </summary>
-        public void Run(string sql, Dictionary<string, object> parameters, TdsWriter w, bool rpc)
+        public void Run(string sql, Dictionary<string, object> parameters, TdsWriter w, List<(int Ordinal, string Name)> outputs)
         {
+            bool rpc = outputs != null;
+            variables.Clear();
             byte done = rpc ? (byte)0xFF : (byte)0xFD;
+            if (Program.Log) Console.WriteLine($"[{Database}] {(rpc ? "RPC " : "")}{(Notify == null ? "" : $"(notification {Notify.Value.Id} to {Notify.Value.Service}) ")}{sql}");
+            if (sql.Contains("databases", StringComparison.OrdinalIgnoreCase)) RefreshDatabases(db);
             try
             {
                 if (sql.StartsWith(SchemaPrefix))
@@ -131,6 +149,8 @@ namespace SqlServerStandIn
             }
             if (rpc)
             {
+                foreach (var (ordinal, name) in outputs)
+                    if (variables.TryGetValue(name, out var value) && value is Guid g) w.ReturnValue(ordinal, name, g);
                 w.ReturnStatus();
                 w.Done(0, 0xE0, 0, 0xFE);
             }
@@ -156,6 +176,7 @@ namespace SqlServerStandIn
                 case SelectStatement:
                     {
                         var (cols, rows) = Query(stmt, parameters, false);
+                        if (Notify != null) Subscribe(stmt);
                         w.ColMetadata(cols);
                         foreach (var row in rows) w.Row(cols, row);
                         w.Done(0x11, 0xC1, rows.Count, done);
@@ -191,6 +212,11 @@ namespace SqlServerStandIn
                         }
                         break;
                     }
+                case IfStatement or CreateQueueStatement or CreateServiceStatement or DropServiceStatement or DropQueueStatement or DropProcedureStatement
+                    or BeginDialogStatement or BeginConversationTimerStatement or EndConversationStatement or ReceiveStatement
+                    or BeginTransactionStatement or CommitTransactionStatement or RollbackTransactionStatement or WaitForStatement:
+                    if (ExecuteBroker(stmt, parameters, w, done)) return;
+                    break;
                 case BeginEndBlockStatement block:
                     foreach (var inner in block.StatementList.Statements) Execute(inner, parameters, w, done);
                     return;
@@ -202,6 +228,7 @@ namespace SqlServerStandIn
                         using var cmd = Command(Translate(stmt), parameters);
                         int count = cmd.ExecuteNonQuery();
                         int curcmd = stmt switch { InsertStatement => 0xC3, DeleteStatement => 0xC4, UpdateStatement => 0xC5, _ => 0 };
+                        if (curcmd != 0 && count > 0) Changed(stmt);
                         w.Done(curcmd == 0 ? 0x01 : 0x11, curcmd, curcmd == 0 ? 0 : count, done);
                         return;
                     }

@@ -50,6 +50,27 @@ namespace SqlServerStandIn
             s.Write(BitConverter.GetBytes(count));
         }
 
+        public void Transaction(int type)
+        {
+            var descriptor = BitConverter.GetBytes(1L);
+            Sized(0xE3, w => { w.Bytes((byte)type); if (type == 8) { w.Bytes(8); w.Bytes(descriptor); w.Bytes(0); } else { w.Bytes(0, 8); w.Bytes(descriptor); } });
+        }
+
+        /// <summary>
+        /// The value of a uniqueidentifier OUTPUT parameter of an RPC.
+        /// </summary>
+        public void ReturnValue(int ordinal, string name, Guid value)
+        {
+            s.WriteByte(0xAC);
+            U16(ordinal);
+            BVarChar(name);
+            Bytes(0x01);
+            I32(0);
+            U16(0x01);
+            Bytes(0x24, 16, 16);
+            s.Write(value.ToByteArray());
+        }
+
         public void ReturnStatus() { s.WriteByte(0x79); I32(0); }
 
         public void Error(int number, string message, byte severity = 16)
@@ -81,6 +102,7 @@ namespace SqlServerStandIn
                     case "datetime": Bytes(0x6F, 8); break;
                     case "uniqueidentifier": Bytes(0x24, 16); break;
                     case "varbinary": Bytes(0xA5, 0xFF, 0xFF); break;
+                    case "xml": Bytes(0xF1, 0x00); break;
                     default: Bytes(0xE7, 0xFF, 0xFF); Bytes(Collation); break;
                 }
                 BVarChar(c.Name);
@@ -116,7 +138,7 @@ namespace SqlServerStandIn
                 string type = cols[i].Type;
                 if (v == null || v is DBNull)
                 {
-                    if (type == "varbinary" || type == "nvarchar") s.Write(BitConverter.GetBytes(ulong.MaxValue));
+                    if (type is "varbinary" or "nvarchar" or "xml") s.Write(BitConverter.GetBytes(ulong.MaxValue));
                     else s.WriteByte(0);
                     continue;
                 }

@@ -177,6 +177,13 @@ namespace SqlServerStandIn
                         Exec(db, "VACUUM INTO @f", ("@f", file));
                         return true;
                     }
+                case AlterDatabaseSetStatement a when Text(a).Contains("_BROKER", StringComparison.OrdinalIgnoreCase):
+                    {
+                        string marker = Path.Combine(Program.DataFolder, a.DatabaseName.Value.ToLowerInvariant() + ".broker");
+                        if (Text(a).Contains("DISABLE_BROKER", StringComparison.OrdinalIgnoreCase)) File.Delete(marker);
+                        else File.WriteAllText(marker, "");
+                        return true;
+                    }
                 case RestoreStatement r:
                     File.Copy(Literal(r.Devices[0].PhysicalDevice), Path.Combine(Program.DataFolder, r.DatabaseName.Value.ToLowerInvariant() + ".db"), true);
                     return true;

@@ -162,3 +162,29 @@ namespace PridaRen.Tests
         }
     }
 }
+
+namespace PridaRen.Tests
+{
+    public class NotificationTests
+    {
+        [Fact]
+        public void InsertsIntoMessageRaiseSqlNotification()
+        {
+            var pold = Db.Create();
+            Assert.False(pold.SQLNotificationIsActive());
+            Assert.Equal("", pold.StartNotification());
+            pold.ExecuteQuery($"ALTER DATABASE [{pold.Database}] SET ENABLE_BROKER");
+
+            var raised = new SemaphoreSlim(0);
+            pold.SqlNotification += () => raised.Release();
+            Assert.Equal("ok", pold.StartNotification());
+            var other = new PolyData(Db.Server, pold.Database, "paul", "pw", false);
+            other.ExecuteQuery("INSERT MESSAGE(MESSAGE) SELECT 'premier'");
+            Assert.True(raised.Wait(10000));
+            other.ExecuteQuery("UPDATE MESSAGE SET MESSAGE = 'modifié'");
+            Assert.False(raised.Wait(3000));
+            other.ExecuteQuery("INSERT MESSAGE(MESSAGE) SELECT 'second'");
+            Assert.True(raised.Wait(10000));
+        }
+    }
+}
