@@ -50,6 +50,7 @@ for u in vendeur@mail.test client@mail.test compta@mail.test copie@mail.test cac
   echo "$u:{PLAIN}$PRIDAREN_MAIL_PASSWORD:$(id -u pridaren):$(id -g pridaren)::$mail/mail/$u" >> "$mail/users"
 done
 sed "s#@DIR@#$mail#g" stubs/mail/dovecot.conf > "$mail/dovecot.conf"
+pkill -x dovecot 2>/dev/null
 dovecot -F -c "$mail/dovecot.conf" &
 pids="$pids $!"
 /usr/bin/python3 stubs/mail/smtp.py $PRIDAREN_SMTP_PORT "$mail" > "$mail/smtp.log" 2>&1 &
