@@ -15,7 +15,9 @@ namespace SqlServerStandIn
         {
             public readonly Dictionary<int, (int End, Func<string> Text)> Replace = new();
             public readonly Dictionary<int, Func<string>> Suffix = new();
-            public Func<TSqlFragment, string> Render;
+            public readonly Func<TSqlFragment, string> Render;
+
+            public Rewrites() => Render = f => Session.Render(f.ScriptTokenStream, f.FirstTokenIndex, f.LastTokenIndex, this);
 
             public override void Visit(ConvertCall c) => Replace[c.FirstTokenIndex] = (c.LastTokenIndex, () => $"CAST({Render(c.Parameter)} AS {Text(c.DataType).Replace("(MAX)", "", StringComparison.OrdinalIgnoreCase)})");
             public override void Visit(CastCall c) => Replace[c.FirstTokenIndex] = (c.LastTokenIndex, () => $"CAST({Render(c.Parameter)} AS {Text(c.DataType).Replace("(MAX)", "", StringComparison.OrdinalIgnoreCase)})");
@@ -38,7 +40,6 @@ namespace SqlServerStandIn
         private string Translate(TSqlFragment stmt)
         {
             var rewrites = new Rewrites();
-            rewrites.Render = f => Render(f.ScriptTokenStream, f.FirstTokenIndex, f.LastTokenIndex, rewrites);
             stmt.Accept(rewrites);
             return rewrites.Render(stmt).TrimEnd().TrimEnd(';');
         }
@@ -117,7 +118,6 @@ namespace SqlServerStandIn
         private string CreateTable(CreateTableStatement create)
         {
             var rewrites = new Rewrites();
-            rewrites.Render = f => Render(f.ScriptTokenStream, f.FirstTokenIndex, f.LastTokenIndex, rewrites);
             var parts = new List<string>();
             foreach (var cd in create.Definition.ColumnDefinitions)
             {

@@ -7,7 +7,7 @@ namespace PridaRen.Tests
 {
     public class ActionsTests
     {
-        private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pridaren-" + Guid.NewGuid())).FullName;
+        private readonly string dir = Db.TempDir();
 
         /// <summary>
         /// The action list element as the calling service hands it over.
@@ -64,9 +64,7 @@ namespace PridaRen.Tests
             var progress = new List<string>();
             actions.ProgressChanged += (m, _) => progress.Add(m);
 
-            string previous = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = dir;
-            try
+            Db.InFolder(dir, () =>
             {
                 actions.Action(List(("PolyReport", "", Report("fiche", "DESIGNATION = '{DESIGNATION}'", "", "Export PDF", "Fiche {DESIGNATION}"), false)), [replace.Rows[0]]);
                 string pdf = Path.GetFullPath(@"temp\Fiche Martin.pdf");
@@ -79,8 +77,7 @@ namespace PridaRen.Tests
                 Assert.True(File.Exists($"{dir}/Dupont.pdf"));
                 row["PARAMETERS"] = Report("fiche", "DESIGNATION = 'Personne'", "", "export", "vide");
                 Assert.Equal("NoData", actions.ActionPolyReport(row, []));
-            }
-            finally { Environment.CurrentDirectory = previous; }
+            });
         }
 
         [Fact]
@@ -118,14 +115,11 @@ namespace PridaRen.Tests
             Assert.Equal("export.csv", Assert.Single(MailTests.Find("compta@mail.test", "Export " + tag)).Message.Attachments.Single().ContentDisposition.FileName);
             Assert.Equal("texte.csv", Assert.Single(MailTests.Find("compta@mail.test", "Texte " + tag)).Message.Attachments.Single().ContentDisposition.FileName);
 
-            string previous = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = dir;
-            try
+            Db.InFolder(dir, () =>
             {
                 var row = TablesDefinition.GetActionListDt().Rows.Add("PolyReport", "", Report("fiche", "", "", "Envoi par mail", "Relevé", "client@mail.test", "Relevé " + tag));
                 Assert.Equal("OK", actions.ActionPolyReport(row, []));
-            }
-            finally { Environment.CurrentDirectory = previous; }
+            });
             Assert.Equal(@"temp\Relevé.pdf", Assert.Single(MailTests.Find("client@mail.test", "Relevé " + tag)).Message.Attachments.Single().ContentDisposition.FileName);
             Assert.Equal(0, pold.GetDataScalar("SELECT COUNT(*) FROM SYS_JOURNAL_EVT"));
         }

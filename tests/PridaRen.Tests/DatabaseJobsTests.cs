@@ -7,19 +7,11 @@ namespace PridaRen.Tests
 {
     public class DatabaseJobsTests
     {
-        private static void InFolder(Action action)
-        {
-            string previous = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pridaren-" + Guid.NewGuid())).FullName;
-            try { action(); }
-            finally { Environment.CurrentDirectory = previous; }
-        }
-
         [Fact]
         public void UpdateDataBaseRunsEachBatchOncePerFileChange()
         {
             var pold = Db.Create();
-            InFolder(() =>
+            Db.InFolder(Db.TempDir(), () =>
             {
                 string nl = Environment.NewLine;
                 File.WriteAllText("query.sql", $"CREATE TABLE MAJ (X INT){nl}GO{nl}INSERT MAJ(X) SELECT 1{nl}GO{nl}INSERT MAJ(X) SELECT 2{nl}GO{nl}");
@@ -38,7 +30,7 @@ namespace PridaRen.Tests
         public void UpdatePolysReplacesRowsOncePerFileChange()
         {
             General.Pold = Db.Create();
-            InFolder(() =>
+            Db.InFolder(Db.TempDir(), () =>
             {
                 File.WriteAllText("UpdatePolys.XML", "<polys><sequoia_copypolymorphes><p polymorpheid=\"P1\"><ecran titre=\"l'écran\" /></p></sequoia_copypolymorphes>"
                     + "<sequoia_copypolyreports><r polyreportid=\"R1\"><sql>SELECT 1</sql></r></sequoia_copypolyreports></polys>");
@@ -68,7 +60,7 @@ namespace PridaRen.Tests
         {
             var pold = Db.Create("sa");
             Assert.Equal("Répertoire de Sauvegarde non déterminé.", General.CopyBaseSQL(Db.Server, pold.Database, "pw"));
-            pold.SetParameter("Répertoire Sauvegarde", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pridaren-" + Guid.NewGuid())).FullName);
+            pold.SetParameter("Répertoire Sauvegarde", Db.TempDir());
             pold.ExecuteQuery("INSERT TIERS(DESIGNATION) SELECT 'copié'");
             Assert.StartsWith("Traitement réussi", General.CopyBaseSQL(Db.Server, pold.Database, "pw"));
             var copy = new PolyData(Db.Server, pold.Database + "_COPIE", "sa", "pw", false);
@@ -82,7 +74,7 @@ namespace PridaRen.Tests
             var id = Guid.NewGuid();
             General.Pold.SetParameter("Raison sociale", "Velbetor & Cie");
             General.Pold.ExecuteQuery($"INSERT ET_GLOBAL(ID, TYPE, REF_INTERNE, TIERS, DATE_DOCUMENT, MONTANT_HT, MONTANT_TTC) SELECT '{id}', 'Facture', 'F042', 'Dupont', '2024-03-01', 100, 120");
-            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pridaren-" + Guid.NewGuid())).FullName;
+            string dir = Db.TempDir();
 
             string file = XmlUtilities.GetXml_FactureX(id, dir);
             var xml = new XmlDocument();

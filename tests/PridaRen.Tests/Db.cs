@@ -20,6 +20,19 @@ namespace PridaRen.Tests
             }
         }
 
+        public static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pridaren-" + Guid.NewGuid())).FullName;
+
+        /// <summary>
+        /// Runs the action with dir as the working folder, as the code reads its relative files there.
+        /// </summary>
+        public static void InFolder(string dir, Action action)
+        {
+            string previous = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = dir;
+            try { action(); }
+            finally { Environment.CurrentDirectory = previous; }
+        }
+
         public static PolyData Create(string user = "dbo", string name = null)
         {
             name ??= "T" + Guid.NewGuid().ToString("N")[..12];

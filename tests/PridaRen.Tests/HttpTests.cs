@@ -110,9 +110,7 @@ namespace PridaRen.Tests
             string file = Path.Combine(Environment.GetEnvironmentVariable("PRIDAREN_UPDATES_DIR"), $"UpdateDataForSequoia_{General.Version.Replace(".", "_")}.xml");
             ds.WriteXml(file, XmlWriteMode.WriteSchema);
 
-            string previous = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pridaren-" + Guid.NewGuid())).FullName;
-            try
+            Db.InFolder(Db.TempDir(), () =>
             {
                 ConfigApplication.DownloadXmlDataForSequoia();
                 var rows = General.Pold.GetDataQuery("SELECT FLUX_TYPE, STOP_CORBEILLE FROM FLUX_TYPE ORDER BY FLUX_TYPE").Rows.Cast<DataRow>();
@@ -122,8 +120,7 @@ namespace PridaRen.Tests
                 General.Pold.ExecuteQuery("DELETE FLUX_TYPE WHERE FLUX_TYPE = 'Avoir'");
                 ConfigApplication.DownloadXmlDataForSequoia();
                 Assert.Equal(2, General.Pold.GetDataScalar("SELECT COUNT(*) FROM FLUX_TYPE"));
-            }
-            finally { Environment.CurrentDirectory = previous; }
+            });
         }
     }
 }

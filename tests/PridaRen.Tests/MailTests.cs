@@ -43,7 +43,7 @@ namespace PridaRen.Tests
         {
             Settings("vendeur@mail.test");
             string subject = "Facture " + Guid.NewGuid();
-            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pridaren-" + Guid.NewGuid())).FullName;
+            string dir = Db.TempDir();
             File.WriteAllText(Path.Combine(dir, "facture.txt"), "F001");
             File.WriteAllText(Path.Combine(dir, "cgv.txt"), "CGV");
 

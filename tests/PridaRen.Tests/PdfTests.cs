@@ -8,7 +8,7 @@ namespace PridaRen.Tests
 {
     public class PdfTests
     {
-        private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pridaren-" + Guid.NewGuid())).FullName;
+        private readonly string dir = Db.TempDir();
 
         private string NewPdf(string name, int pages)
         {
@@ -85,7 +85,7 @@ namespace PridaRen.Tests
             pold.ExecuteQuery("INSERT POLYREPORT(ID, XML) SELECT 'clients', '<sql>SELECT DESIGNATION, SMTP FROM TIERS</sql>"
                 + "<object LEFT=\"40\" TOP=\"60\" WIDTH=\"300\" HEIGHT=\"20\" SIZE=\"12\" BACKCOLOR=\"LightGray\" VALUE=\"Client : {DESIGNATION}\" />"
                 + "<object LEFT=\"40\" TOP=\"90\" WIDTH=\"300\" HEIGHT=\"20\" FORECOLOR=\"0.0.255\" VALUE=\"{SMTP}\" />'");
-            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pridaren-" + Guid.NewGuid())).FullName;
+            string dir = Db.TempDir();
             string pdf = Path.Combine(dir, "clients.pdf");
 
             var report = new PolyReport(pold.ConnectionString, pdf);
