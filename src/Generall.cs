@@ -628,7 +628,7 @@ namespace PridaRen
             rtf = rtf.Replace("\\par\r\n", "Щ");
             rtf = rtf.Replace("\\par", "Щ");
             rtf = rtf.Replace("\r\n", "Щ");
-            rtf = rtf.Replace("\\rquote", "'").Replace("\\ldblquote", ").Replace(\"\\rdblquote\",");
+            rtf = rtf.Replace("\\rquote", "'").Replace("\\ldblquote", "\"").Replace("\\rdblquote", "\"");
             if (rtf.EndsWith(RtfSepLine)) rtf = rtf[..^1];
 
             RtfElement? c = new();
@@ -957,7 +957,7 @@ namespace PridaRen
         {
             if ((cond ?? "") != "")
             {
-                const string trues = "''FALSE'NOT TRUE'0'NOT 1'FAUX'NOT VRAI'NO'NOT YES,'NULL'";
+                const string trues = "''FALSE'NOT TRUE'0'NOT 1'FAUX'NOT VRAI'NO'NOT YES'NULL'";
                 return trues.Contains("'" + cond?.ToUpper() + "'");
             }
             return false;
@@ -1106,13 +1106,13 @@ namespace PridaRen
         /// <returns></returns>
         public static object ProtoTypedata(DataColumn dc, object data, bool withLike = false)
         {
-            if (dc == null) return $"'{data ?? ""}'";
+            if (dc == null) return $"'{$"{data}".Replace("'", "''")}'";
             string sType = dc.DataType.ToString();
             if (sType == "System.Boolean" | sType == "System.Byte" | sType == "System.SByte")
                 return $" = {Isnull(data ?? false, false)}";
             else
-                if (sType == "System.Short" | sType == "System.Int32" | sType == "System.Int64" | sType == "System.Single" | sType == "System.Double" | sType == "System.UShort" | sType == "System.Uint32" | sType == "System.Uint64" | sType == "System.Decimal")
-                return $" = {data}";
+                if (sType == "System.Int16" | sType == "System.Int32" | sType == "System.Int64" | sType == "System.Single" | sType == "System.Double" | sType == "System.UInt16" | sType == "System.UInt32" | sType == "System.UInt64" | sType == "System.Decimal")
+                return $" = {Convert.ToString(data, CultureInfo.InvariantCulture)}";
             else
                 if (sType == "System.Byte[]")
                 return data;
@@ -1167,7 +1167,7 @@ namespace PridaRen
 
                 if (pDb.ExecuteQuery($"RESTORE DATABASE [{dbName}_COPIE] FILE = N'SEQUOIA_PX' FROM  DISK = N'{repsave.Replace("'", "''")}' WITH  FILE = 1, MOVE N'SEQUOIA_PX' TO N'{repadd.Replace("'", "''")}.MDF',  MOVE N'SEQUOIA_PX_log' TO N'{repadd.Replace("'", "''")}.LDF',  NOUNLOAD,  REPLACE") == -2) return "Erreur dans la restauration";
                 TimeSpan t = DateTime.Now - now;
-                return $"Traitement réussi avec succès en {t.Seconds} secondes.\r\nVous pouvez vous reconnecter sous la base {database}_COPIE";
+                return $"Traitement réussi avec succès en {(int)t.TotalSeconds} secondes.\r\nVous pouvez vous reconnecter sous la base {database}_COPIE";
             }
             catch (System.Exception e)
             {
@@ -1181,8 +1181,15 @@ namespace PridaRen
         /// <returns></returns>
         public static bool Ping(string adresseIP)
         {
-            Ping pingSender = new();
-            return pingSender.Send(adresseIP, 1000).Status == IPStatus.Success;
+            using Ping pingSender = new();
+            try
+            {
+                return pingSender.Send(adresseIP, 1000).Status == IPStatus.Success;
+            }
+            catch (PingException)
+            {
+                return false;
+            }
         }
         /// <summary>
         /// Retourne vrai si l'adresse est connectée
@@ -1348,7 +1355,7 @@ namespace PridaRen
                 foreach (DataColumn column in dt.Columns)
                     sbData.Append(column.ColumnName + separator);
                 if (sbData.Length > 0 && separator.Length > 0)
-                    sbData.Remove(sbData.Length - separator.Length, 1);
+                    sbData.Remove(sbData.Length - separator.Length, separator.Length);
                 sbData.Append(Environment.NewLine);
             }
 
@@ -1357,7 +1364,7 @@ namespace PridaRen
                 foreach (DataColumn column in dt.Columns)
                     sbData.Append(Isnull(row[column.ColumnName], "").ToString() + separator);
                 if (sbData.Length > 0 && separator.Length > 0)
-                    sbData.Remove(sbData.Length - separator.Length, 1);
+                    sbData.Remove(sbData.Length - separator.Length, separator.Length);
                 sbData.Append(Environment.NewLine);
             }
             return sbData.ToString();

@@ -121,8 +121,8 @@ public class PolyData
             // The listener must be started before the dependency is attached. The command then has
             // to run for the subscription to register.
             SqlDependency.Start(ConnectionString);
-            var myConnection = new SqlConnection(ConnectionString);
-            var myCommand = new SqlCommand("SELECT MESSAGE FROM dbo.MESSAGE", myConnection);
+            using var myConnection = new SqlConnection(ConnectionString);
+            using var myCommand = new SqlCommand("SELECT MESSAGE FROM dbo.MESSAGE", myConnection);
             myConnection.Open();
             var dependency = new SqlDependency(myCommand);
             dependency.OnChange += OnDependencyChange;
@@ -237,6 +237,9 @@ public class PolyData
             }
         }
 
+        // The retry count is kept here, as the main table's own query below runs through this
+        // method too.
+        var retry = 0;
         while (true)
         {
             try
@@ -299,8 +302,6 @@ public class PolyData
                     if (structureOnly) return dt;
                 }
 
-                // Resets the retry count shared with the other query methods before the fill.
-                nbRetry = 0;
                 sqlda.Fill(dt);
                 // A result made of one column whose name starts with this prefix arrives as
                 // several rows holding pieces of one text value. The pieces are joined in row
@@ -320,9 +321,9 @@ public class PolyData
             }
             catch (SqlException ex)
             {
-                if (SQLError(ex, sql, warning) == "retry" && nbRetry < 5)
+                if (SQLError(ex, sql, warning) == "retry" && retry < 5)
                 {
-                    nbRetry++;
+                    retry++;
                     continue;
                 }
 
@@ -360,7 +361,7 @@ public class PolyData
             // instead of being deleted. This needs four conditions: its flux type has no
             // STOP_CORBEILLE, no line has a predecessor, no line is a predecessor, and no document
             // points to it through REF_DEPART. If any check fails, the plain DELETE below runs.
-            if (dtMain.TableName == "ET_GLOBAL" && (string)dr["TYPE", DataRowVersion.Original] != "Corbeille" && dtMain.Columns.Contains("TYPE") && dtMain.Columns.Contains("TYPE_CORBEILLE"))
+            if (dtMain.TableName == "ET_GLOBAL" && dt.Columns.Contains("TYPE") && dtMain.Columns.Contains("TYPE") && dtMain.Columns.Contains("TYPE_CORBEILLE") && $"{dr["TYPE", DataRowVersion.Original]}" != "Corbeille")
             {
                 var e = (string?)General.Isnull(dr["TYPE", DataRowVersion.Original], "") ?? "";
                 if (!(bool)(GetDataScalar($"SELECT ISNULL(STOP_CORBEILLE, 0) FROM FLUX_TYPE WHERE FLUX_TYPE = '{e.Replace("'", "''")}'") ?? false))
@@ -374,7 +375,7 @@ public class PolyData
                                 // another '_' so binned references stay distinct. For example,
                                 // "_F001" becomes "__F001" before "F001" itself becomes "_F001".
                                 ExecuteQuery($"UPDATE ET_GLOBAL SET REF_INTERNE = '_' + REF_INTERNE WHERE REF_INTERNE LIKE '%{dr["REF_INTERNE"].ToString()!.Replace("'", "''")}' AND TYPE = 'Corbeille'");
-                                ExecuteQuery($"UPDATE ET_GLOBAL SET TYPE = 'Corbeille', REF_INTERNE = '_' + REF_INTERNE, TYPE_CORBEILLE = '{((string)dr["TYPE"]).Replace("'", "''")}' WHERE ID = '{dr["ID"].ToString()!.Replace("'", "''")}'");
+                                ExecuteQuery($"UPDATE ET_GLOBAL SET TYPE = 'Corbeille', REF_INTERNE = '_' + REF_INTERNE, TYPE_CORBEILLE = '{$"{dr["TYPE"]}".Replace("'", "''")}' WHERE ID = '{dr["ID"].ToString()!.Replace("'", "''")}'");
                                 dr["TYPE"] = "Corbeille";
                                 dr["REF_INTERNE"] = $"_{dr["REF_INTERNE"]}";
                                 OnWarning("Votre document a été mis dans la corbeille, menu Historique.", "", false);
@@ -446,7 +447,7 @@ public class PolyData
 
         string cmdSql;
         if (dr.RowState == DataRowState.Added)
-            cmdSql = strSql1[..(strSql1.Length - 1)] + ")" + strSql2[..(strSql2.Length - 1)];
+            cmdSql = strSql1[..(strSql1.Length - 1)] + ")" + strSql2[..(strSql2.Length - 1)] + (identityColumn != "" ? " SELECT SCOPE_IDENTITY()" : "");
         else
         {
             var whereClause = GetPrimaryWhere(dr);
@@ -460,17 +461,17 @@ public class PolyData
         }
 
         cmd.CommandText = cmdSql;
-        cn.Open();
         nbRetry = 0;
         while (true)
         {
             try
             {
-                cmd.ExecuteNonQuery();
+                cn.Open();
+                var identity = cmd.ExecuteScalar();
                 cn.Close();
                 // The new identity is copied back into the row. The column must briefly be
-                // writable to accept the value. IDENT_CURRENT gives the last identity generated
-                // for the table in any session.
+                // writable to accept the value. SCOPE_IDENTITY, read in the insert's own batch,
+                // gives the identity generated by this insert alone.
                 if (identityColumn != "" && dr.RowState == DataRowState.Added && dr.Table.Columns.Contains(identityColumn))
                 {
                     var col = dr.Table.Columns[identityColumn];
@@ -478,7 +479,7 @@ public class PolyData
                     {
                         col.AutoIncrement = false;
                         col.ReadOnly = false;
-                        dr[col.ColumnName] = GetDataScalar($"SELECT IDENT_CURRENT('{dr.Table.TableName.Replace("'", "''")}')");
+                        dr[col.ColumnName] = identity;
                         col.AutoIncrement = true;
                         col.ReadOnly = true;
                     }
@@ -489,6 +490,7 @@ public class PolyData
             }
             catch (SqlException sqlerr)
             {
+                cn.Close();
                 string errMsg = sqlerr.Message.Replace("La transaction s'est terminée dans le déclencheur. Le traitement a été abandonné.", "");
                 // Codes 3609 (transaction ended in a trigger) and 1205 (deadlock victim) are
                 // retried up to 5 times, one second apart. Any other error gives up at once.
@@ -503,11 +505,17 @@ public class PolyData
                 // If 3609 is still failing after the retries, its message is replaced with a
                 // user-facing text.
                 if (sqlerr.Number == 3609) errMsg = "L'enregistrement ne peut-être validé sur la base de données. Veuillez retenter ulterieurement";
-                cn.Close();
                 // On failure the row is rolled back to its original values, so the DataTable never
                 // holds unsaved edits that look saved.
                 dr.RejectChanges();
                 if (warning) OnWarning(errMsg, "", true);
+                return SaveResponse.SQLError;
+            }
+            catch (Exception e)
+            {
+                cn.Close();
+                dr.RejectChanges();
+                if (warning) OnWarning(e.Message, "", true);
                 return SaveResponse.SQLError;
             }
         }
@@ -613,19 +621,19 @@ public class PolyData
         {
             // The running total is seeded from the first row's own value in the target column.
             // Each row's source value is then added to it in turn.
-            decimal cumul = (decimal)(dt.Rows[0][field] ?? 0);
+            decimal cumul = Convert.ToDecimal(General.Isnull(dt.Rows[0][field], 0));
             if (zOrder)
                 for (int i = dt.Rows.Count - 1; i >= 0; i--)
                 {
                     // The Original version is read. Right after Fill the rows are Unchanged, so
                     // this is the value that was fetched.
-                    cumul += (decimal)(dt.Rows[i][originField, DataRowVersion.Original] ?? 0);
+                    cumul += Convert.ToDecimal(General.Isnull(dt.Rows[i][originField, DataRowVersion.Original], 0));
                     dt.Rows[i][field] = cumul;
                 }
             else
                 for (int i = 0; i < dt.Rows.Count; i++)
                 {
-                    cumul += (decimal)(dt.Rows[i][originField, DataRowVersion.Original] ?? 0);
+                    cumul += Convert.ToDecimal(General.Isnull(dt.Rows[i][originField, DataRowVersion.Original], 0));
                     dt.Rows[i][field] = cumul;
                 }
         }
@@ -717,7 +725,7 @@ public class PolyData
 
     public DateTime GetDate()
     {
-        return (DateTime?)GetDataScalar("SELECT GETDATE()") ?? DateTime.Now;
+        return GetDataScalar("SELECT GETDATE()") as DateTime? ?? DateTime.Now;
     }
 
     public string PassWord()
@@ -731,7 +739,7 @@ public class PolyData
 
     public bool SQLNotificationIsActive()
     {
-        return (bool?)GetDataScalar("SELECT IS_BROKER_ENABLED FROM SYS.DATABASES WHERE NAME = '" + Database?.Replace("'", "''") + "'") ?? false;
+        return GetDataScalar("SELECT IS_BROKER_ENABLED FROM SYS.DATABASES WHERE NAME = '" + Database?.Replace("'", "''") + "'") as bool? ?? false;
     }
 
     public void UpdateDataBase()
@@ -745,11 +753,11 @@ public class PolyData
         // again.
         if (GetConfig("Update_Query") == v) return;
         SetConfig("Update_Query", v);
-        var sqlScript = File.ReadAllText(file);
+        // A separator is added at the end, so a final batch without its own GO runs too.
+        var sqlScript = File.ReadAllText(file) + sep;
 
         // Each chunk before a separator runs as its own batch. The loop stops when no separator is
-        // left or one sits at index 0. Text after the last separator stays in sqlScript, and only
-        // Sys_Security runs after the loop.
+        // left or one sits at index 0, and Sys_Security runs after the loop.
         while (sqlScript.IndexOf(sep, StringComparison.Ordinal) > 0)
         {
             ExecuteQuery(sqlScript[..sqlScript.IndexOf(sep, StringComparison.Ordinal)]);
@@ -817,10 +825,10 @@ public class PolyData
             return val;
 
         var func = function;
-        // An expression that is not already a SELECT is wrapped. For example, "x=1" with
+        // An expression that is not already a SELECT or an EXEC is wrapped. For example, "x=1" with
         // boolResult becomes "SELECT CONVERT(Bit, IIF(x=1, 1, 0))", and an iif or case expression
         // becomes "SELECT (...)".
-        if (!fl.StartsWith("select") || fl.StartsWith("exec "))
+        if (!fl.StartsWith("select") && !fl.StartsWith("exec"))
             func = fl.StartsWith("iif") || fl.StartsWith("case")
                 ? "SELECT (" + func + ")"
                 : boolResult
@@ -855,7 +863,7 @@ public class PolyData
         {
             // ApiTimeOut is in milliseconds and is turned into whole seconds. For example, 30000
             // gives 30 s.
-            var http = new HttpClient { Timeout = new TimeSpan(0, 0, ApiTimeOut / 1000) };
+            using var http = new HttpClient { Timeout = new TimeSpan(0, 0, ApiTimeOut / 1000) };
             var data = new FormUrlEncodedContent(new Dictionary<string, string>
             {
                 { "key", ApiKey ?? "" },

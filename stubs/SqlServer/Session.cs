@@ -47,7 +47,7 @@ namespace SqlServerStandIn
             cn.CreateFunction("GETDATE", () => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"), false);
             cn.CreateFunction("OBJECT_ID", (string name, string type) => Scalar(cn, "SELECT 1 FROM sys_service_queues WHERE name = @n", ("@n", name)), false);
             cn.CreateFunction("PR_LEFT", (string text, long n) => text?[..(int)Math.Min(n, text.Length)]);
-            cn.CreateFunction("IDENT_CURRENT", (string table) => Scalar(cn, "SELECT seq FROM sqlite_sequence WHERE name = @t COLLATE NOCASE", ("@t", table)), false);
+            cn.CreateFunction("SCOPE_IDENTITY", () => Scalar(cn, "SELECT last_insert_rowid()"), false);
             using (var cmd = new SqliteCommand("SELECT NAME, PARAMS, BODY FROM __routines WHERE PARAMS IS NOT NULL", cn))
             using (var r = cmd.ExecuteReader())
                 while (r.Read()) RegisterFunction(cn, r.GetString(0), r.GetString(1), r.GetString(2));
@@ -362,7 +362,7 @@ namespace SqlServerStandIn
                         case "COUNT": return ("int", 0);
                         case "COUNT_BIG": return ("bigint", 0);
                         case "GETDATE": return ("datetime", 0);
-                        case "IDENT_CURRENT": return ("decimal", 0);
+                        case "SCOPE_IDENTITY": return ("decimal", 0);
                         case "ISNULL": case "SUM": case "MAX": case "MIN": return TypeOf(f.Parameters[0]);
                     }
                     return null;

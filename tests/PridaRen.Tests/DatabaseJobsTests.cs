@@ -23,6 +23,11 @@ namespace PridaRen.Tests
                 File.SetLastWriteTime("query.sql", DateTime.Now.AddMinutes(1));
                 new PolyData(Db.Server, pold.Database, "paul", "pw", false).UpdateDataBase();
                 Assert.Equal(2, pold.GetDataScalar("SELECT COUNT(*) FROM MAJ"));
+                // Le dernier lot, sans GO après lui, est exécuté aussi.
+                File.WriteAllText("query.sql", $"INSERT MAJ(X) SELECT 3{nl}GO{nl}INSERT MAJ(X) SELECT 4");
+                File.SetLastWriteTime("query.sql", DateTime.Now.AddMinutes(2));
+                pold.UpdateDataBase();
+                Assert.Equal(10, pold.GetDataScalar("SELECT SUM(X) FROM MAJ"));
             });
         }
 

@@ -39,6 +39,7 @@ namespace PridaRen.Tests
         {
             string rtf = "{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0 Arial;}}\\pard\\f0\\fs20 Bonjour \\'e9t\\'e9\\par\r\nLigne 2\\par\r\n}";
             Assert.Equal("Bonjour été\nLigne 2", General.GetTextFromRtf(rtf));
+            Assert.Equal("Il dit \" oui\"", General.GetTextFromRtf("{\\rtf1\\pard\\f0 Il dit \\ldblquote oui\\rdblquote\\par\r\n}"));
         }
 
         [Fact]
@@ -91,6 +92,11 @@ namespace PridaRen.Tests
             Assert.Equal(" = 'O''Brien'", General.ProtoTypedata(dt.Columns["NOM"], "O'Brien"));
             Assert.Equal("LIKE 'Du%'", General.ProtoTypedata(dt.Columns["NOM"], "Du", true));
             Assert.Equal(" = 12.5", General.ProtoTypedata(dt.Columns["MONTANT"], 12.5m));
+            Assert.Equal("'l''été'", General.ProtoTypedata(null, "l'été"));
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("fr-FR");
+            Assert.Equal(" = 12.5", General.ProtoTypedata(dt.Columns["MONTANT"], 12.5m));
+            System.Globalization.CultureInfo.CurrentCulture = culture;
             Assert.Equal(new System.Data.SqlTypes.SqlString("Dupont"), General.GetSQLType(dt.Rows[0], dt.Columns["NOM"]));
             Assert.IsType<System.Data.SqlTypes.SqlNullValueException>(General.GetSQLType(dt.Rows[1], dt.Columns["MONTANT"]));
         }

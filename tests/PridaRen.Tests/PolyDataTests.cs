@@ -35,6 +35,11 @@ namespace PridaRen.Tests
             Assert.True(PolyData.DataColumnIsNumeric(dt.Columns["PRIX"]));
             Assert.Equal(new[] { 10m, 30m, 60m }, dt.Rows.Cast<DataRow>().Select(r => (decimal)r["polydata_cumul_PRIX"]));
             Assert.Equal(new[] { 60m, 50m, 30m }, dt.Rows.Cast<DataRow>().Select(r => (decimal)r["polydata_zcumul_PRIX"]));
+            // Un cumul sur une colonne entière, ou qui a des NULL.
+            pold.ExecuteQuery("UPDATE LG_GLOBALE SET QUANTITE = 1 WHERE ID <> 2");
+            dt = pold.GetDataQuery("SELECT ID, QUANTITE, 0 AS polydata_cumul_ID, CONVERT(DECIMAL(18,2), 0) AS polydata_cumul_QUANTITE FROM LG_GLOBALE ORDER BY ID");
+            Assert.Equal(new[] { 1, 3, 6 }, dt.Rows.Cast<DataRow>().Select(r => (int)r["polydata_cumul_ID"]));
+            Assert.Equal(new[] { 1m, 1m, 2m }, dt.Rows.Cast<DataRow>().Select(r => (decimal)r["polydata_cumul_QUANTITE"]));
 
             // Une requête sans clé reçoit celle de la table principale.
             dt = pold.GetDataQuery("SELECT ID * 1 AS ID, DESIGNATION FROM LG_GLOBALE", "LG_GLOBALE");
@@ -78,6 +83,13 @@ namespace PridaRen.Tests
             pold.ExecuteQuery("DROP TABLE LG_GLOBALE");
             Assert.Equal(PolyData.SaveResponse.SQLError, pold.SaveDataRow(row));
             Assert.Equal(DBNull.Value, row["PREDECESSEUR"]);
+            // Un serveur injoignable aussi.
+            string connectionString = pold.ConnectionString;
+            pold.ConnectionString = $"data source=127.0.0.1,1;initial catalog={pold.Database};user id=dbo;password=pw;Encrypt=False;Connect Timeout=2";
+            row["DESIGNATION"] = "Boulon";
+            Assert.Equal(PolyData.SaveResponse.SQLError, pold.SaveDataRow(row));
+            Assert.Equal("Écrou", row["DESIGNATION"]);
+            pold.ConnectionString = connectionString;
             pold.ExecuteQuery("CREATE TABLE LG_GLOBALE (ID INT IDENTITY(1,1) NOT NULL PRIMARY KEY, ID_ET UNIQUEIDENTIFIER, PREDECESSEUR INT, DESIGNATION NVARCHAR(200), QUANTITE DECIMAL(18,2), PRIX DECIMAL(18,2), DATE_CREATION DATETIME, CREATEUR NVARCHAR(100), DATE_MODIFICATION DATETIME)");
             pold.ExecuteQuery("INSERT LG_GLOBALE(DESIGNATION) SELECT 'x'");
 
@@ -87,6 +99,22 @@ namespace PridaRen.Tests
             var tiers = pold.GetDataQuery("SELECT * FROM TIERS");
             tiers.Rows.Add(tiers.NewRow());
             Assert.Equal(PolyData.SaveResponse.NoTableMain, pold.SaveDataRow(tiers.Rows[0]));
+
+            // Deux utilisateurs qui ajoutent en même temps relisent chacun la clé de sa ligne.
+            Parallel.For(0, 2, user =>
+            {
+                var other = new PolyData(connectionString);
+                var lines = other.GetDataQuery("SELECT * FROM LG_GLOBALE WHERE 1 = 0", "LG_GLOBALE");
+                for (int i = 0; i < 20; i++)
+                {
+                    var line = lines.NewRow();
+                    line["DESIGNATION"] = $"{user}-{i}";
+                    lines.Rows.Add(line);
+                    Assert.Equal(PolyData.SaveResponse.Ok, other.SaveDataRow(line));
+                    Assert.Equal(line["DESIGNATION"], other.GetDataScalar($"SELECT DESIGNATION FROM LG_GLOBALE WHERE ID = {line["ID"]}"));
+                    lines.Clear();
+                }
+            });
         }
 
         [Fact]
@@ -109,6 +137,17 @@ namespace PridaRen.Tests
             dt.Rows[1].Delete();
             Assert.Equal(PolyData.SaveResponse.Ok, pold.SaveDataRow(dt.Rows[1]));
             Assert.Equal(0, pold.GetDataScalar("SELECT COUNT(*) FROM ET_GLOBAL WHERE REF_INTERNE = 'D001'"));
+
+            // Une requête sans TYPE supprime ; un document sans TYPE va à la corbeille.
+            pold.ExecuteQuery($"INSERT ET_GLOBAL(ID, REF_INTERNE) SELECT '{Guid.NewGuid()}', 'S001' UNION ALL SELECT '{Guid.NewGuid()}', 'S002'");
+            dt = pold.GetDataQuery("SELECT ID, REF_INTERNE FROM ET_GLOBAL WHERE REF_INTERNE = 'S001'", "ET_GLOBAL");
+            dt.Rows[0].Delete();
+            Assert.Equal(PolyData.SaveResponse.Ok, pold.SaveDataRow(dt.Rows[0]));
+            Assert.Equal(0, pold.GetDataScalar("SELECT COUNT(*) FROM ET_GLOBAL WHERE REF_INTERNE = 'S001'"));
+            dt = pold.GetDataQuery("SELECT * FROM ET_GLOBAL WHERE REF_INTERNE = 'S002'", "ET_GLOBAL");
+            dt.Rows[0].Delete();
+            Assert.Equal(PolyData.SaveResponse.Ok, pold.SaveDataRow(dt.Rows[0]));
+            Assert.Equal(1, pold.GetDataScalar("SELECT COUNT(*) FROM ET_GLOBAL WHERE REF_INTERNE = '_S002' AND TYPE = 'Corbeille'"));
         }
 
         [Fact]
@@ -170,7 +209,8 @@ namespace PridaRen.Tests
         [Fact]
         public void InsertsIntoMessageRaiseSqlNotification()
         {
-            var pold = Db.Create();
+            // Un pool de trois connexions suffit, chaque abonnement rendant la sienne.
+            var pold = new PolyData(Db.Create().ConnectionString + ";Max Pool Size=3;Connect Timeout=3");
             Assert.False(pold.SQLNotificationIsActive());
             Assert.Equal("", pold.StartNotification());
             pold.ExecuteQuery($"ALTER DATABASE [{pold.Database}] SET ENABLE_BROKER");
@@ -185,6 +225,7 @@ namespace PridaRen.Tests
             Assert.False(raised.Wait(3000));
             other.ExecuteQuery("INSERT MESSAGE(MESSAGE) SELECT 'second'");
             Assert.True(raised.Wait(10000));
+            for (int i = 0; i < 4; i++) Assert.Equal("ok", pold.StartNotification());
         }
     }
 }

@@ -29,6 +29,7 @@ namespace PridaRen.Tests
         public void NetworkChecksOnLoopback()
         {
             Assert.True(General.Ping("127.0.0.1"));
+            Assert.False(General.Ping("hote.invalid"));
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
