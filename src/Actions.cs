@@ -159,6 +159,7 @@ namespace PridaRen
                 DataRow drp = dtp.Rows[0];
 
                 string Filter = $"{drp[1]}";
+                string PdfName = $"{drp["PDFNAME"]}";
                 if ($"{drp[2]}" != "")
                 {
                     DataTable dt = Pold.GetDataQuery($"{drp[2]}", "", false, false, false);
@@ -176,9 +177,9 @@ namespace PridaRen
                         else
                         {
                             drp["EMAIL"] = dt1[1];
-                            // An empty fifth column keeps the PDF name from the parameters instead
-                            // of blanking it.
-                            drp["PDFNAME"] = $"{dt1[4]}" == "" ? drp["PDFNAME"] : dt1[4];
+                            // A missing or empty fifth column keeps the PDF name from the parameters
+                            // instead of blanking it.
+                            drp["PDFNAME"] = NbCol < 5 || $"{dt1[4]}" == "" ? PdfName : dt1[4];
                         }
                         if (NbCol > 2) drp["SUBJECT"] = dt1[2];
                         if (NbCol > 3) drp["BODY"] = dt1[3];
@@ -312,7 +313,7 @@ namespace PridaRen
                                 filename_ext = ".jpg";
                             }
                             Filename = Path + @"\" + Filename;
-                            System.Drawing.Image image = General.GetImageFromBytes((byte[])dr["IMAGE"]);
+                            using System.Drawing.Image image = General.GetImageFromBytes((byte[])dr["IMAGE"]);
                             if (image != null)
                             {
                                 if (!Directory.Exists(Path))
@@ -340,9 +341,9 @@ namespace PridaRen
                                 image.Save(tName + filename_ext, imageFormat);
                                 // The stored bytes are cleared only after the file is confirmed on
                                 // disk, so a failed save keeps the image in the database. The
-                                // linked path is saved without its extension.
+                                // linked path is the saved file's.
                                 if (File.Exists(tName + filename_ext))
-                                    Pold.ExecuteQuery($"UPDATE IMAGE SET IMAGE = NULL, DOCUMENT_LIE = '{tName.Replace("'", "''")}' WHERE ID = '{$"{dr["ID"]}".Replace("'", "''")}'");
+                                    Pold.ExecuteQuery($"UPDATE IMAGE SET IMAGE = NULL, DOCUMENT_LIE = '{(tName + filename_ext).Replace("'", "''")}' WHERE ID = '{$"{dr["ID"]}".Replace("'", "''")}'");
                             }
                         }
                         catch (Exception ex)

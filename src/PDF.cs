@@ -60,7 +60,7 @@ namespace PridaRen
             try
             {
 
-                var pdfDocument = GetNewPDF(tmpfile, pdfa, title, author, subject, keywords, creator);
+                using var pdfDocument = GetNewPDF(tmpfile, pdfa, title, author, subject, keywords, creator);
 
                 PdfMerger merger = new(pdfDocument);
                 MergeOneFile(filename, merger);
@@ -86,11 +86,11 @@ namespace PridaRen
 
 
                     var xmpstr = "<?xpacket begin=\"\\ufeff\" id=\"W5M0MpCehiHzreSzNTczkc9d\"?><x:xmpmeta xmlns:x=\"adobe:ns:meta/\">\r\n  <rdf:RDF xmlns:rdf=\"http://www.w3.org/1999/02/22-rdf-syntax-ns#\">\r\n    <rdf:Description xmlns:pdfaid=\"http://www.aiim.org/pdfa/ns/id/\" rdf:about=\"\">\r\n      <pdfaid:part>3</pdfaid:part>\r\n      <pdfaid:conformance>B</pdfaid:conformance>\r\n    </rdf:Description>\r\n    <rdf:Description xmlns:dc=\"http://purl.org/dc/elements/1.1/\" rdf:about=\"\">\r\n      <dc:title>\r\n        <rdf:Alt>\r\n          <rdf:li xml:lang=\"x-default\">{SUBJECT}</rdf:li>\r\n        </rdf:Alt>\r\n      </dc:title>\r\n      <dc:creator>\r\n        <rdf:Seq>\r\n          <rdf:li>{AUTHOR}</rdf:li>\r\n        </rdf:Seq>\r\n      </dc:creator>\r\n      <dc:description>\r\n        <rdf:Alt>\r\n          <rdf:li xml:lang=\"x-default\">{SUBJECT}</rdf:li>\r\n        </rdf:Alt>\r\n      </dc:description>\r\n    </rdf:Description>\r\n    <rdf:Description xmlns:pdf=\"http://ns.adobe.com/pdf/1.3/\" rdf:about=\"\">\r\n      <pdf:Producer>{CREATOR}</pdf:Producer>\r\n    </rdf:Description>\r\n    <rdf:Description xmlns:xmp=\"http://ns.adobe.com/xap/1.0/\" rdf:about=\"\">\r\n      <xmp:CreatorTool>Sequoia by Velbetor Informatique</xmp:CreatorTool>\r\n      <xmp:CreateDate>{CREATE_DATE}</xmp:CreateDate>\r\n      <xmp:ModifyDate>{MODIFIED_DATE}</xmp:ModifyDate>\r\n    </rdf:Description>\r\n    <rdf:Description xmlns:pdfaExtension=\"http://www.aiim.org/pdfa/ns/extension/\" xmlns:pdfaSchema=\"http://www.aiim.org/pdfa/ns/schema#\" xmlns:pdfaProperty=\"http://www.aiim.org/pdfa/ns/property#\" rdf:about=\"\">\r\n      <pdfaExtension:schemas>\r\n        <rdf:Bag>\r\n          <rdf:li rdf:parseType=\"Resource\">\r\n            <pdfaSchema:schema>Factur-X PDFA Extension Schema</pdfaSchema:schema>\r\n            <pdfaSchema:namespaceURI>urn:factur-x:pdfa:CrossIndustryDocument:invoice:1p0#</pdfaSchema:namespaceURI>\r\n            <pdfaSchema:prefix>fx</pdfaSchema:prefix>\r\n            <pdfaSchema:property>\r\n              <rdf:Seq>\r\n                <rdf:li rdf:parseType=\"Resource\">\r\n                  <pdfaProperty:name>DocumentFileName</pdfaProperty:name>\r\n                  <pdfaProperty:valueType>Text</pdfaProperty:valueType>\r\n                  <pdfaProperty:category>external</pdfaProperty:category>\r\n                  <pdfaProperty:description>factur-x.xml</pdfaProperty:description>\r\n                </rdf:li>\r\n                <rdf:li rdf:parseType=\"Resource\">\r\n                  <pdfaProperty:name>DocumentType</pdfaProperty:name>\r\n                  <pdfaProperty:valueType>Text</pdfaProperty:valueType>\r\n                  <pdfaProperty:category>external</pdfaProperty:category>\r\n                  <pdfaProperty:description>INVOICE</pdfaProperty:description>\r\n                </rdf:li>\r\n                <rdf:li rdf:parseType=\"Resource\">\r\n                  <pdfaProperty:name>Version</pdfaProperty:name>\r\n                  <pdfaProperty:valueType>Text</pdfaProperty:valueType>\r\n                  <pdfaProperty:category>external</pdfaProperty:category>\r\n                  <pdfaProperty:description>The actual version of the Factur-X XML schema</pdfaProperty:description>\r\n                </rdf:li>\r\n                <rdf:li rdf:parseType=\"Resource\">\r\n                  <pdfaProperty:name>ConformanceLevel</pdfaProperty:name>\r\n                  <pdfaProperty:valueType>Text</pdfaProperty:valueType>\r\n                  <pdfaProperty:category>external</pdfaProperty:category>\r\n                  <pdfaProperty:description>The conformance level of the embedded Factur-X data</pdfaProperty:description>\r\n                </rdf:li>\r\n              </rdf:Seq>\r\n            </pdfaSchema:property>\r\n          </rdf:li>\r\n        </rdf:Bag>\r\n      </pdfaExtension:schemas>\r\n    </rdf:Description>\r\n    <rdf:Description xmlns:fx=\"urn:factur-x:pdfa:CrossIndustryDocument:invoice:1p0#\" rdf:about=\"\">\r\n      <fx:DocumentType>INVOICE</fx:DocumentType>\r\n      <fx:DocumentFileName>factur-x.xml</fx:DocumentFileName>\r\n      <fx:Version>1.0</fx:Version>\r\n      <fx:ConformanceLevel>EXTENDED</fx:ConformanceLevel>\r\n    </rdf:Description>\r\n  </rdf:RDF>\r\n</x:xmpmeta>\r\n<?xpacket end=\"w\"?>";
-                    xmpstr = xmpstr.Replace("{SUBJECT}", subject);
-                    xmpstr = xmpstr.Replace("{AUTHOR}", author);
-                    xmpstr = xmpstr.Replace("{CREATOR}", creator);
-                    xmpstr = xmpstr.Replace("{CREATE_DATE}", DateTime.Now.ToString("yyyy - MM - ddT23: HH:mm + 00:00"));
-                    xmpstr = xmpstr.Replace("{MODIFIED_DATE}", DateTime.Now.ToString("yyyy - MM - ddT23: HH:mm + 00:00"));
+                    xmpstr = xmpstr.Replace("{SUBJECT}", System.Security.SecurityElement.Escape(subject));
+                    xmpstr = xmpstr.Replace("{AUTHOR}", System.Security.SecurityElement.Escape(author));
+                    xmpstr = xmpstr.Replace("{CREATOR}", System.Security.SecurityElement.Escape(creator));
+                    xmpstr = xmpstr.Replace("{CREATE_DATE}", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz"));
+                    xmpstr = xmpstr.Replace("{MODIFIED_DATE}", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz"));
 
                     XMPMeta xmpMeta = XMPMetaFactory.ParseFromBuffer(System.Text.Encoding.UTF8.GetBytes(xmpstr));
                     pdfDocument.SetXmpMetadata(xmpMeta);
@@ -117,7 +117,7 @@ namespace PridaRen
         /// <param name="documents">Nom des fichiers PDF à fusionner</param>
         public static void MergePDFFiles(string filename, string[] documents)
         {
-            var pdf = GetNewPDF(tmpfile);
+            using var pdf = GetNewPDF(tmpfile);
             PdfMerger merger = new(pdf);
             MergeOneFile(filename, merger);
             MergePDFFiles(pdf, documents);
@@ -138,7 +138,8 @@ namespace PridaRen
                         MergeOneFile(doc, merger);
                     }
                 }
-                catch { }
+                // Un document illisible fait échouer la fusion au lieu d'en être omis.
+                catch { throw; }
         }
 
 
@@ -146,7 +147,7 @@ namespace PridaRen
         {
             if (File.Exists(filename))
             {
-                var sourceDoc = new PdfDocument(new PdfReader(filename));
+                using var sourceDoc = new PdfDocument(new PdfReader(filename));
                 pdfMerger.Merge(sourceDoc, 1, sourceDoc.GetNumberOfPages());
                 sourceDoc.Close();
             }
@@ -164,6 +165,7 @@ namespace PridaRen
             {
                 // attachment les fichiers
                 string fileNameAttached;
+                var fileSpecs = new PdfArray();
                 foreach (var attachFile in attachFiles)
                 {
                     fileNameAttached = Path.GetFileName(attachFile);
@@ -173,7 +175,6 @@ namespace PridaRen
                     pdfDocument.AddFileAttachment(fileNameAttached, fileSpec);
 
 
-                    var fileSpecs = new PdfArray();
                     fileSpecs.Add(fileSpec.GetPdfObject().GetIndirectReference());
                     var af = fileSpecs;
                     pdfDocument.GetCatalog().Put(new PdfName("AF"), af);

@@ -79,7 +79,7 @@ namespace PridaRen
             xml.Save(writer);
             writer.Close();
             var xmlFile = File.ReadAllText(filePath);
-            var xmlFile2 = xmlFile[(xmlFile.IndexOf("\r\n") + 2)..];
+            var xmlFile2 = xmlFile[(xmlFile.IndexOf("?>") + 2)..];
             File.Delete(filePath);
             return xmlFile2;
         }
@@ -110,7 +110,7 @@ namespace PridaRen
             dt.TableName = string.IsNullOrEmpty(dataTableName) ? "data" : dataTableName;
             var ds = new DataSet(string.IsNullOrEmpty(dataSetName) ? "root" : dataSetName) { Tables = { dt } };
             string? newDir = Path.GetDirectoryName(fileName);
-            if (!Directory.Exists(newDir) && newDir != null)
+            if (!Directory.Exists(newDir) && !string.IsNullOrEmpty(newDir))
             {
                 Directory.CreateDirectory(newDir);
             }

@@ -121,6 +121,16 @@ namespace PridaRen.Tests
                 Assert.Equal("OK", actions.ActionPolyReport(row, []));
             });
             Assert.Equal(@"temp\Relevé.pdf", Assert.Single(MailTests.Find("client@mail.test", "Relevé " + tag)).Message.Attachments.Single().ContentDisposition.FileName);
+
+            // Une requête de dispatch de deux colonnes, sans nom de PDF : un fichier par ligne.
+            pold.ExecuteQuery("INSERT TIERS(DESIGNATION) SELECT 'autre'");
+            Db.InFolder(dir, () =>
+            {
+                var row = TablesDefinition.GetActionListDt().Rows.Add("PolyReport", "", Report("fiche", "DESIGNATION = '{dispatch}'", "SELECT DESIGNATION, 'client@mail.test' FROM TIERS", "Envoi par mail", "", "", "Dispatch " + tag));
+                Assert.Equal("OK\rOK\r", actions.ActionPolyReport(row, []));
+            });
+            var files = MailTests.Find("client@mail.test", "Dispatch " + tag).Select(m => m.Message.Attachments.Single().ContentDisposition.FileName);
+            Assert.Equal(2, files.Distinct().Count());
             Assert.Equal(0, pold.GetDataScalar("SELECT COUNT(*) FROM SYS_JOURNAL_EVT"));
         }
     }

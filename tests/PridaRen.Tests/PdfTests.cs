@@ -36,7 +36,10 @@ namespace PridaRen.Tests
             Assert.Equal("factur-x.xml", files[0].Name);
             Assert.Equal(File.ReadAllBytes(xml), files[0].Bytes.ToArray());
             Assert.True(doc.TryGetXmpMetadata(out var xmp));
-            Assert.Contains("<fx:DocumentFileName>factur-x.xml</fx:DocumentFileName>", System.Text.Encoding.UTF8.GetString(xmp.GetXmlBytes().ToArray()));
+            string metadata = System.Text.Encoding.UTF8.GetString(xmp.GetXmlBytes().ToArray());
+            Assert.Contains("<fx:DocumentFileName>factur-x.xml</fx:DocumentFileName>", metadata);
+            var created = System.Xml.XmlConvert.ToDateTimeOffset(System.Text.RegularExpressions.Regex.Match(metadata, "<xmp:CreateDate>(.*)</xmp:CreateDate>").Groups[1].Value);
+            Assert.InRange(created, DateTimeOffset.Now.AddMinutes(-1), DateTimeOffset.Now);
             Assert.False(PDF.CompletePDF(Path.Combine(dir, "absent", "x.pdf"), false, "", "", "", "", "", null, null));
         }
 
@@ -47,6 +50,12 @@ namespace PridaRen.Tests
             PDF.MergePDFFiles(main, [NewPdf("b.pdf", 2), Path.Combine(dir, "absent.pdf"), NewPdf("c.pdf", 1)]);
             using var doc = UglyToad.PdfPig.PdfDocument.Open(main);
             Assert.Equal(4, doc.NumberOfPages);
+
+            // Un document illisible fait échouer la fusion.
+            string damaged = Path.Combine(dir, "abime.pdf");
+            File.WriteAllText(damaged, "pas un PDF");
+            Assert.ThrowsAny<Exception>(() => PDF.MergePDFFiles(main, [damaged]));
+            Assert.False(PDF.CompletePDF(main, false, "", "", "", "", "", [damaged], null));
         }
 
         [Fact]

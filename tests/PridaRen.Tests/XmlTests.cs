@@ -38,6 +38,11 @@ namespace PridaRen.Tests
             Assert.Equal("commande", ds.DataSetName);
             Assert.Equal(typeof(int), ds.Tables["article"].Columns["QTE"].DataType);
             Assert.Equal("B", ds.Tables["article"].Rows[1]["CODE"]);
+            Db.InFolder(Db.TempDir(), () =>
+            {
+                Assert.True(XmlUtilities.SaveDataTableToXml(Sample(), "sans-dossier.xml", false, false, "", ""));
+                Assert.True(File.Exists("sans-dossier.xml"));
+            });
         }
 
         [Fact]
@@ -46,6 +51,7 @@ namespace PridaRen.Tests
             var doc = new XmlDocument();
             doc.LoadXml("<?xml version=\"1.0\"?><a><b x=\"1\" /></a>");
             Assert.Equal("<a>" + Environment.NewLine + "  <b x=\"1\" />" + Environment.NewLine + "</a>", XmlUtilities.GetXmlFormatToString(doc));
+            Assert.Equal("<a><b x=\"1\" /></a>", XmlUtilities.GetXmlUnFormatToString(doc));
             Assert.Equal("<a>&b</a>", XmlUtilities.GetValidXml("&lt;a&gt;&b&lt;/a&gt;"));
         }
     }
