@@ -131,7 +131,6 @@ namespace PridaRen
 
                 if (!File.Exists(fileLocal))
                     return;
-                General.Pold.SetParameter("DownloadXmlDataForSequoia", General.Version);
             }
             catch
             {
@@ -172,6 +171,8 @@ namespace PridaRen
                     }
                 }
             }
+            // La version n'est marquée faite qu'une fois les données appliquées.
+            General.Pold.SetParameter("DownloadXmlDataForSequoia", General.Version);
         }
 
 

@@ -14,14 +14,14 @@ namespace PridaRen
                 string fileMask = ftp[(ftp.LastIndexOf('/') + 1)..].Split(".")[1];
                 string ret = "";
 
-                var client = GetNewFtpClient(ftp, user, password);
+                using var client = GetNewFtpClient(ftp, user, password);
                 client.Connect();
 
-                foreach (FtpListItem item in client.GetListing(ftp[(ftp.IndexOf('/') + 1)..] + "/"))
+                foreach (FtpListItem item in client.GetListing(ftp[(ftp.IndexOf('/') + 1)..(ftp.LastIndexOf('/') + 1)]))
                 {
                     if (item.Name.EndsWith(fileMask, StringComparison.OrdinalIgnoreCase) || fileMask == "*")
                     {
-                        ret += ftp[..ftp.LastIndexOf('/')] + "/" + item.Name[(item.Name.LastIndexOf(' ') + 1)..] + Environment.NewLine;
+                        ret += ftp[..ftp.LastIndexOf('/')] + "/" + item.Name + Environment.NewLine;
                     }
                 }
                 client.Disconnect();
@@ -46,7 +46,7 @@ namespace PridaRen
             {
                 ftp = GetValidFtpName(ftp);
 
-                var client = GetNewFtpClient(ftp, user, password);
+                using var client = GetNewFtpClient(ftp, user, password);
                 client.Connect();
 
                 client.DeleteFile(ftp[(ftp.IndexOf('/') + 1)..]);

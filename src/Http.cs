@@ -45,7 +45,7 @@ namespace PridaRen
 
             try
             {
-                HttpClient client = new HttpClient
+                using HttpClient client = new HttpClient
                 {
                     DefaultRequestHeaders = { Authorization = new AuthenticationHeaderValue("Sq", AccessToken) }
                 };
@@ -95,13 +95,13 @@ namespace PridaRen
             {
                 StringContent stringContent = new StringContent(content, Encoding.UTF8, "application/json");
 
-                HttpClient client = new HttpClient
+                using HttpClient client = new HttpClient
                 {
                     DefaultRequestHeaders = { Authorization = new AuthenticationHeaderValue("Sq", AccessToken) }
                 };
 
-                HttpResponseMessage response = await client.PostAsync(url, stringContent);
-                return await response.Content.ReadAsStringAsync();
+                using HttpResponseMessage response = await client.PostAsync(url, stringContent).ConfigureAwait(false);
+                return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             }
             catch (HttpRequestException ex)
             {
@@ -161,7 +161,7 @@ namespace PridaRen
                 if (!keyValues.ContainsKey("key"))
                     keyValues.Add("key", General.Crypt(connectionString));
 
-                var client = new HttpClient();
+                using var client = new HttpClient();
                 // The value is in milliseconds and is cut to whole seconds: 5000 gives 5 s and
                 // 1500 gives 1 s. Values below 1000 give zero, which HttpClient rejects, so the
                 // call returns "ERR:".
@@ -169,7 +169,7 @@ namespace PridaRen
 
                 var formContent = new FormUrlEncodedContent(keyValues);
 
-                var response = await client.PostAsync(apiUrl, formContent).ConfigureAwait(false);
+                using var response = await client.PostAsync(apiUrl, formContent).ConfigureAwait(false);
 
                 if (response.IsSuccessStatusCode)
                     return await response.Content.ReadAsStringAsync().ConfigureAwait(false);

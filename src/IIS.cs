@@ -13,7 +13,7 @@ namespace PridaRen
         {
             try
             {
-                ServerManager serverMgr = new ServerManager();
+                using ServerManager serverMgr = new ServerManager();
                 // Sites.Add only stages the new site in memory. Nothing is written until
                 // CommitChanges runs.
                 serverMgr.Sites.Add(siteName, path, port);
@@ -30,7 +30,7 @@ namespace PridaRen
         {
             try
             {
-                ServerManager serverMgr = new ServerManager();
+                using ServerManager serverMgr = new ServerManager();
                 Site site = serverMgr.Sites[siteName];
                 // A site is stopped only when it exists and is in the Started state. Any other
                 // case returns the same "ERR:" text.
@@ -52,7 +52,7 @@ namespace PridaRen
         {
             try
             {
-                ServerManager serverMgr = new ServerManager();
+                using ServerManager serverMgr = new ServerManager();
                 Site site = serverMgr.Sites[siteName];
                 // A site is started only when it exists and is in the Stopped state. Otherwise the
                 // reply is the same "ERR:" text.

@@ -20,7 +20,7 @@ namespace PridaRen
         {
             try
             {
-                MimeMessage msg = new();
+                using MimeMessage msg = new();
 
                 msg.From.Add(new MailboxAddress(General.SmtpName, General.SmtpUsername));
                 msg.Subject = subject;
@@ -87,7 +87,7 @@ namespace PridaRen
                     msg.Headers.Add("Return-Receipt-To", General.SmtpUsername);
 
                 // The timeout is in milliseconds, so this is 10 seconds.
-                var client = new SmtpClient
+                using var client = new SmtpClient
                 {
                     Timeout = 10000
                 };
@@ -105,7 +105,7 @@ namespace PridaRen
                         // IMAP uses its own server and credentials over SSL. The message has
                         // already been sent at this point, so a failure here still returns "ERR:"
                         // even though the mail went out.
-                        var imapClient = new ImapClient();
+                        using var imapClient = new ImapClient();
                         imapClient.Connect(General.ImapServer, General.ImapPort, true);
                         imapClient.Authenticate(General.ImapUsername, General.ImapPassword);
                         imapClient.Inbox.Open(MailKit.FolderAccess.ReadWrite);

@@ -64,7 +64,9 @@ namespace PridaRen
             // Does nothing off Windows.
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
-                RegistryKey velbetorLmKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software")?.CreateSubKey("Velbetor Informatique")?.CreateSubKey("Sequoia PX NET");
+                using RegistryKey softwareKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software");
+                using RegistryKey velbetorKey = softwareKey?.CreateSubKey("Velbetor Informatique");
+                using RegistryKey velbetorLmKey = velbetorKey?.CreateSubKey("Sequoia PX NET");
                 velbetorLmKey?.SetValue("Load_external_appli", General.Crypt(connectionstring) + "\r" + tag);
                 String battemp = Environment.CurrentDirectory + @"\temp\appli.bat";
                 // The old batch file is removed first, so a rejected id leaves nothing to launch.

@@ -30,6 +30,11 @@ namespace PridaRen.Tests
             Assert.Null(Ftp.GetFiles($"127.0.0.1/{folder}/*.csv", User, "mauvais"));
             Assert.False(Ftp.DeleteFile($"127.0.0.1/{folder}/a.csv", User, "mauvais"));
             Assert.True(File.Exists(Path.Combine(path, "a.csv")));
+
+            // Un nom avec une espace, et un masque en majuscules : le dossier est listé, le masque filtré.
+            File.WriteAllText(Path.Combine(path, "mon fichier.csv"), "");
+            Assert.Equal($"127.0.0.1/{folder}/a.csv{nl}127.0.0.1/{folder}/mon fichier.csv", Ftp.GetFiles($"127.0.0.1/{folder}/*.csv", User, Password));
+            Assert.Equal($"127.0.0.1/{folder}/a.csv{nl}127.0.0.1/{folder}/mon fichier.csv", Ftp.GetFiles($"127.0.0.1/{folder}/*.CSV", User, Password));
         }
     }
 }

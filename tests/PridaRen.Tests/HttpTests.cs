@@ -11,6 +11,14 @@ namespace PridaRen.Tests
 {
     public class HttpTests
     {
+        /// <summary>
+        /// The context of a thread that waits on a call: what is posted to it does not run.
+        /// </summary>
+        private class WaitingContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state) { }
+        }
+
         private static readonly string DataService = Environment.GetEnvironmentVariable("PRIDAREN_DATASERVICE_URL") ?? "http://127.0.0.1:5080";
 
         [Fact]
@@ -49,6 +57,16 @@ namespace PridaRen.Tests
             Assert.Null(Http.GetStringFromAPI(url + "absent", "jeton"));
             Assert.Equal("reçu {\"a\":1}", Http.HttpPost(url + "post", "{\"a\":1}", "jeton"));
             Assert.Equal("refusé", Http.HttpPost(url + "post", "{\"refus\":1}", "jeton"));
+            // Depuis un fil dont le contexte de synchronisation attend, comme celui d'un écran.
+            string posted = null;
+            var screen = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new WaitingContext());
+                posted = Http.HttpPost(url + "post", "{\"b\":2}", "jeton");
+            }) { IsBackground = true };
+            screen.Start();
+            Assert.True(screen.Join(10000));
+            Assert.Equal("reçu {\"b\":2}", posted);
             Assert.Equal("bonjour", new StreamReader(Http.HttpGetStream(url + "texte").Result).ReadToEnd());
             Assert.Contains("GET /texte Sq jeton  ", seen);
             Assert.Contains("POST /post Sq jeton application/json; charset=utf-8 {\"a\":1}", seen);
