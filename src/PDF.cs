@@ -8,6 +8,7 @@ using iText.Kernel.Pdf.Canvas.Parser.Listener;
 using iText.Kernel.XMP;
 using iText.Kernel.Pdf.Filespec;
 using iText.Kernel.Utils;
+using iText.Pdfa;
 
 namespace PridaRen
 {
@@ -30,7 +31,12 @@ namespace PridaRen
         public static PdfDocument GetNewPDF(string filename, bool pdfa = false, string title = "Nouveau Document", string author = "Velbetor Informatique", string subject = "", string keywords = "", string creator = "")
         {
             PdfDocument pdfDocument;
-            pdfDocument = new PdfDocument(new PdfWriter(filename));
+            if (pdfa)
+                // PDF/A-3B, le niveau que déclare le XMP Factur-X, avec le profil sRGB comme intention de sortie
+                pdfDocument = new PdfADocument(new PdfWriter(filename), PdfAConformanceLevel.PDF_A_3B,
+                    new PdfOutputIntent("Custom", "", "http://www.color.org", "sRGB IEC61966-2.1", typeof(PDF).Assembly.GetManifestResourceStream("PridaRen.sRGB2014.icc")));
+            else
+                pdfDocument = new PdfDocument(new PdfWriter(filename));
             pdfDocument.SetTagged();
             pdfDocument.GetCatalog().SetLang(new PdfString("fr-FR"));
             pdfDocument.GetCatalog().SetViewerPreferences(new PdfViewerPreferences().SetDisplayDocTitle(true));

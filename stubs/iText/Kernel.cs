@@ -108,7 +108,7 @@ namespace iText.Kernel.Pdf
         private readonly PdfWriter writer;
         private readonly PdfReader reader;
         private bool closed;
-        private byte[] xmp;
+        internal byte[] Xmp;
 
         public PdfDocument(PdfWriter writer) { this.writer = writer; Doc = new Sharp.PdfDocument(); }
 
@@ -142,7 +142,7 @@ namespace iText.Kernel.Pdf
             return dict;
         }
 
-        public void SetXmpMetadata(iText.Kernel.XMP.XMPMeta xmpMeta) { xmp = xmpMeta.Bytes; }
+        public void SetXmpMetadata(iText.Kernel.XMP.XMPMeta xmpMeta) { Xmp = xmpMeta.Bytes; }
 
         /// <summary>
         /// Adds the file specification to the catalog's /Names /EmbeddedFiles name tree.
@@ -169,7 +169,7 @@ namespace iText.Kernel.Pdf
                 Doc.Save(writer.Path);
                 // PDFsharp writes an XMP packet of its own when it saves: the one given to SetXmpMetadata
                 // follows as an incremental update of the catalog.
-                if (xmp != null) AppendMetadata(writer.Path, xmp);
+                if (Xmp != null) AppendMetadata(writer.Path, Xmp);
             }
             Doc.Dispose();
         }
@@ -199,6 +199,58 @@ namespace iText.Kernel.Pdf
         }
 
         public void Dispose() { Close(); }
+    }
+
+    public class PdfAConformanceLevel
+    {
+        public static readonly PdfAConformanceLevel PDF_A_3B = new() { Part = "3", Conformance = "B" };
+        internal string Part, Conformance;
+    }
+
+    public class PdfOutputIntent
+    {
+        internal readonly Sharp.PdfDictionary Intent = new();
+        internal readonly byte[] Profile;
+
+        public PdfOutputIntent(string outputConditionIdentifier, string outputCondition, string registryName, string info, Stream iccStream)
+        {
+            Intent.Elements.SetName("/Type", "/OutputIntent");
+            Intent.Elements.SetName("/S", "/GTS_PDFA1");
+            Intent.Elements["/OutputConditionIdentifier"] = new Sharp.PdfString(outputConditionIdentifier);
+            Intent.Elements["/OutputCondition"] = new Sharp.PdfString(outputCondition);
+            Intent.Elements["/RegistryName"] = new Sharp.PdfString(registryName);
+            Intent.Elements["/Info"] = new Sharp.PdfString(info);
+            using var profile = new MemoryStream();
+            iccStream.CopyTo(profile);
+            Profile = profile.ToArray();
+        }
+    }
+}
+
+namespace iText.Pdfa
+{
+    using iText.Kernel.Pdf;
+
+    /// <summary>
+    /// A PDF/A document: the output intent with its ICC profile in the catalog, and an XMP packet that
+    /// names the part and conformance (unless SetXmpMetadata gives another). Conformance is not checked.
+    /// </summary>
+    public class PdfADocument : PdfDocument
+    {
+        public PdfADocument(PdfWriter writer, PdfAConformanceLevel conformanceLevel, PdfOutputIntent outputIntent) : base(writer)
+        {
+            var profile = AddIndirect(new Sharp.PdfDictionary(Doc));
+            profile.Elements.SetInteger("/N", 3);
+            profile.CreateStream(outputIntent.Profile);
+            outputIntent.Intent.Elements.SetReference("/DestOutputProfile", profile);
+            var intents = new Sharp.PdfArray();
+            intents.Elements.Add(outputIntent.Intent);
+            Doc.Internals.Catalog.Elements["/OutputIntents"] = intents;
+            Xmp = System.Text.Encoding.UTF8.GetBytes("<?xpacket begin=\"\ufeff\" id=\"W5M0MpCehiHzreSzNTczkc9d\"?><x:xmpmeta xmlns:x=\"adobe:ns:meta/\">" +
+                "<rdf:RDF xmlns:rdf=\"http://www.w3.org/1999/02/22-rdf-syntax-ns#\"><rdf:Description xmlns:pdfaid=\"http://www.aiim.org/pdfa/ns/id/\" rdf:about=\"\">" +
+                $"<pdfaid:part>{conformanceLevel.Part}</pdfaid:part><pdfaid:conformance>{conformanceLevel.Conformance}</pdfaid:conformance>" +
+                "</rdf:Description></rdf:RDF></x:xmpmeta><?xpacket end=\"w\"?>");
+        }
     }
 }
 

@@ -32,6 +32,8 @@ namespace PridaRen.Tests
             Assert.Equal("Facture F001", doc.Information.Title);
             Assert.Equal("Velbetor", doc.Information.Author);
             Assert.Equal("Facture client", doc.Information.Subject);
+            var intents = (UglyToad.PdfPig.Tokens.ArrayToken)doc.Structure.Catalog.CatalogDictionary.Data["OutputIntents"];
+            Assert.Equal("GTS_PDFA1", ((UglyToad.PdfPig.Tokens.NameToken)((UglyToad.PdfPig.Tokens.DictionaryToken)intents[0]).Data["S"]).Data);
             Assert.True(doc.Advanced.TryGetEmbeddedFiles(out var files));
             Assert.Equal("factur-x.xml", files[0].Name);
             Assert.Equal(File.ReadAllBytes(xml), files[0].Bytes.ToArray());
