@@ -871,7 +871,7 @@ public class PolyData
                 { "scalar", scalar.ToString().ToLower() },
                 { "outputformat", "xml" }
             });
-            var response = await http.PostAsync(ApiUrl, data).ConfigureAwait(false);
+            using var response = await http.PostAsync(ApiUrl, data).ConfigureAwait(false);
             // Failures come back as text starting with "ERR:" rather than as an exception.
             return response.IsSuccessStatusCode ? await response.Content.ReadAsStringAsync().ConfigureAwait(false) : "ERR:Erreur de communication";
         }
