@@ -136,16 +136,13 @@ namespace PridaRen
         private static void MergePDFFiles(PdfDocument pdfDocument, string[]? documents)
         {
             if (documents != null)
-                try
+            {
+                PdfMerger merger = new(pdfDocument);
+                foreach (var doc in documents)
                 {
-                    PdfMerger merger = new(pdfDocument);
-                    foreach (var doc in documents)
-                    {
-                        MergeOneFile(doc, merger);
-                    }
+                    MergeOneFile(doc, merger);
                 }
-                // Un document illisible fait échouer la fusion au lieu d'en être omis.
-                catch { throw; }
+            }
         }
 
 
