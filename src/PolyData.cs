@@ -12,6 +12,11 @@ using Microsoft.Data.SqlClient;
 // ReSharper disable once CheckNamespace
 namespace PridaRen;
 
+/// <summary>
+/// Callback that takes no arguments and returns nothing.
+/// </summary>
+public delegate void SQLNotification();
+
 public class PolyData
 {
     public string ConnectionString;

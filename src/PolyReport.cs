@@ -8,6 +8,14 @@ using Microsoft.Data.SqlClient;
 namespace PridaRen
 {
     /// <summary>
+    /// Holds the BottomOrigin flag for use inside this assembly.
+    /// </summary>
+    static class PolyReportVar
+    {
+        internal static bool BottomOrigin;
+    }
+
+    /// <summary>
     /// Etat PolyReport : un PDF d'une page par ligne de sa requête.
     /// La définition est le XML de la ligne de POLYREPORT (ID, XML), tel que UpdatePolys l'enregistre :
     ///   &lt;sql&gt;SELECT ...&lt;/sql&gt;
