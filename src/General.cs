@@ -140,7 +140,7 @@ namespace PridaRen
                 imapServer = v == "" ? imapServer : v;
                 v = Pold.GetParameter("Serveur IMAP:Port", "");
                 imapPort = v == "" ? imapPort : int.Parse(v);
-                string? pwd, Pwd;
+                string? smtpUser, smtpPwd;
                 System.Data.DataTable Dt = pold.GetDataQuery("SELECT SMTP_NAME, SMTP_SIGNATURE, SMTP, SMTP_PORT, SMTP_USER, SMTP_PWD, IMAP, IMAP_PORT, IMAP_USER, IMAP_PWD FROM TIERS WHERE UTILISATEUR_SEQUOIA = 1 AND DESIGNATION = USER");
                 if (Dt == null)
                 {
@@ -158,19 +158,19 @@ namespace PridaRen
                 smtpServer = v == "" ? smtpServer : v;
                 v = Dt.Rows[0]["SMTP_PORT"].ToString() ?? "";
                 smtpPort = v == "" ? smtpPort : int.Parse(v);
-                pwd = Dt.Rows[0]["SMTP_USER"].ToString() ?? "";
-                smtpUsername = pwd == "" ? smtpUsername : pwd;
-                Pwd = Dt.Rows[0]["SMTP_PWD"].ToString() ?? "";
-                smtpPassword = Pwd == "" ? smtpPassword :( Decrypt(Pwd) ?? "");
+                smtpUser = Dt.Rows[0]["SMTP_USER"].ToString() ?? "";
+                smtpUsername = smtpUser == "" ? smtpUsername : smtpUser;
+                smtpPwd = Dt.Rows[0]["SMTP_PWD"].ToString() ?? "";
+                smtpPassword = smtpPwd == "" ? smtpPassword :( Decrypt(smtpPwd) ?? "");
                 v = Dt.Rows[0]["IMAP"].ToString()??"";
                 imapServer = v==""? imapServer:v;
                 v = Dt.Rows[0]["IMAP_PORT"].ToString() ?? "";
                 imapPort = v == "" ? imapPort : int.Parse(v);
                 v = Dt.Rows[0]["IMAP_USER"].ToString() ?? "";
-                v = v == "" ? pwd : v;
+                v = v == "" ? smtpUser : v;
                 imapUsername =v==""? imapUsername:v;
                 v = Dt.Rows[0]["IMAP_PWD"].ToString()??"";
-                v= v==""?Pwd:v;
+                v= v==""?smtpPwd:v;
                 imapPassword = v == "" ? imapPassword??"" : (Decrypt(v)??"");
             }
             catch
@@ -413,8 +413,7 @@ namespace PridaRen
                 {
                     if (cRow.Table.Columns.Contains(colName))
                     {
-                        DataColumn? dc = cRow.Table.Columns[colName];
-                        DataColumn? col = dc;
+                        DataColumn? col = cRow.Table.Columns[colName];
                         if (col != null)
                         {
                             string format;
@@ -623,11 +622,11 @@ namespace PridaRen
             bool isshape = false;
             rtf = rtf[..rtf.LastIndexOf('}')];
             rtf = rtf.Replace("\\'", RtfSepSpecialCar).Replace("\\tab", RtfSepTab);
-            rtf = rtf.Replace("\\pard", "Ъ");
-            rtf = rtf.Replace("\\par\r\n\r\n", "Щ");
-            rtf = rtf.Replace("\\par\r\n", "Щ");
-            rtf = rtf.Replace("\\par", "Щ");
-            rtf = rtf.Replace("\r\n", "Щ");
+            rtf = rtf.Replace("\\pard", RtfSepParagraph.ToString());
+            rtf = rtf.Replace("\\par\r\n\r\n", RtfSepLine);
+            rtf = rtf.Replace("\\par\r\n", RtfSepLine);
+            rtf = rtf.Replace("\\par", RtfSepLine);
+            rtf = rtf.Replace("\r\n", RtfSepLine);
             rtf = rtf.Replace("\\rquote", "'").Replace("\\ldblquote", "\"").Replace("\\rdblquote", "\"");
             if (rtf.EndsWith(RtfSepLine)) rtf = rtf[..^1];
 
@@ -754,7 +753,7 @@ namespace PridaRen
                     el.Config = "hyperlink";
                     el.Text = el.Text[11..(el.Text.Length - 1)];
                 }
-                el.Text = GetvalidRTfLine(el.Text.Replace(RtfSepSpecialCar, "ж"));
+                el.Text = GetValidRtfLine(el.Text.Replace(RtfSepSpecialCar, "ж"));
                 if (el.Config == "\\pict")
                 {
                     pic = el;
@@ -792,9 +791,9 @@ namespace PridaRen
         [GeneratedRegex("ж.{2}")]
         private static partial Regex Rg_RTFLine();
 
-        private static string GetvalidRTfLine(string line)
+        private static string GetValidRtfLine(string line)
         {
-            foreach (Match match in Rg_RTFLine().Matches(line).Cast<Match>())
+            foreach (Match match in Rg_RTFLine().Matches(line))
             {
                 if (match != null)
                 {
@@ -868,7 +867,7 @@ namespace PridaRen
         /// <returns></returns>
         public static decimal GetDecimalAtt(XmlElement? elt, string attribute)
         {
-            if (elt == null) return (decimal)0;
+            if (elt == null) return 0;
             string d = elt.GetAttribute(attribute);
             return d != "" && IsNumeric(d) ? decimal.Parse(d) : 0;
         }
@@ -957,8 +956,8 @@ namespace PridaRen
         {
             if ((cond ?? "") != "")
             {
-                const string trues = "''FALSE'NOT TRUE'0'NOT 1'FAUX'NOT VRAI'NO'NOT YES'NULL'";
-                return trues.Contains("'" + cond?.ToUpper() + "'");
+                const string falses = "''FALSE'NOT TRUE'0'NOT 1'FAUX'NOT VRAI'NO'NOT YES'NULL'";
+                return falses.Contains("'" + cond?.ToUpper() + "'");
             }
             return false;
         }
@@ -971,8 +970,8 @@ namespace PridaRen
         {
             if ((cond ?? "") != "")
             {
-                const string trues = "''-1'QUIT'EXIT'SORTIE'";
-                return trues.Contains("'" + cond?.ToUpper() + "'");
+                const string quits = "''-1'QUIT'EXIT'SORTIE'";
+                return quits.Contains("'" + cond?.ToUpper() + "'");
             }
             return false;
         }
@@ -1117,7 +1116,7 @@ namespace PridaRen
                 if (sType == "System.Byte[]")
                 return data;
             else
-                return $"{(withLike ? "LIKE " : " = ")}'{((data != DBNull.Value) ? data.ToString() ?? "" : "").Replace("'", "''") }{(withLike ? "%" : "")}'"; ;
+                return $"{(withLike ? "LIKE " : " = ")}'{((data != DBNull.Value) ? data.ToString() ?? "" : "").Replace("'", "''") }{(withLike ? "%" : "")}'";
         }
         /// <summary>
         /// Retourne vrai si la requete débute par un SELECT
@@ -1200,7 +1199,7 @@ namespace PridaRen
             try
             {
                 using TcpClient c = new() { ReceiveTimeout = 500, SendTimeout = 500 };
-                c?.Connect(address, port);
+                c.Connect(address, port);
                 return true;
             }
             catch
