@@ -5,19 +5,9 @@ using System.IO;
 using System.Linq;
 using System.Collections.Generic;
 using System.Xml;
-using System.Runtime.InteropServices;
-using MailKit.Net.Pop3;
-using MailKit;
-using MailKit.Security;
-using Microsoft.Web.Administration;
-using MimeKit;
 using System.Drawing;
-using static System.Net.Mime.MediaTypeNames;
-using System.Security.Policy;
 using System.Drawing.Imaging;
 using Path = System.IO.Path;
-using System.Security.Cryptography;
-using PridaRen;
 
 namespace PridaRen
 {

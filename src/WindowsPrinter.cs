@@ -1,6 +1,5 @@
 using System.Drawing.Printing;
 using System.Runtime.InteropServices;
-using System.Xml.Serialization;
 
 namespace PridaRen
 {
