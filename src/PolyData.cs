@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
@@ -275,9 +274,9 @@ public class PolyData
                             dt.ExtendedProperties.Add("TableMain", dtmain);
                             // Columns that are not in the main table (joined or computed) accept
                             // null, so their constraints do not block edits.
-                            foreach (DataColumn i in dt.Columns)
-                                if (!dtmain.Columns.Contains(i.ColumnName))
-                                    i.AllowDBNull = true;
+                            foreach (DataColumn dc in dt.Columns)
+                                if (!dtmain.Columns.Contains(dc.ColumnName))
+                                    dc.AllowDBNull = true;
                             // When the query brings no key of its own, the main table's key
                             // columns are copied as the primary key. A key column that is missing
                             // from the query makes this fail and only raises a warning.
@@ -286,12 +285,11 @@ public class PolyData
                                 {
                                     var pk = new List<DataColumn>();
                                     foreach (var x in dtmain.PrimaryKey) pk.Add(dt.Columns[x.ColumnName] ?? new DataColumn());
-                                    pk.ToArray();
                                     dt.Constraints.Add(new UniqueConstraint(pk.ToArray(), true));
                                 }
-                                catch (Exception s)
+                                catch (Exception ex)
                                 {
-                                    OnWarning(s.Message, sql, warning);
+                                    OnWarning(ex.Message, sql, warning);
                                 }
                         }
                     }
@@ -301,7 +299,7 @@ public class PolyData
                         // can load.
                         dt.PrimaryKey = null;
                         dt.Constraints.Clear();
-                        foreach (DataColumn i in dt.Columns) i.AllowDBNull = true;
+                        foreach (DataColumn dc in dt.Columns) dc.AllowDBNull = true;
                     }
 
                     if (structureOnly) return dt;
@@ -368,8 +366,8 @@ public class PolyData
             // points to it through REF_DEPART. If any check fails, the plain DELETE below runs.
             if (dtMain.TableName == "ET_GLOBAL" && dt.Columns.Contains("TYPE") && dtMain.Columns.Contains("TYPE") && dtMain.Columns.Contains("TYPE_CORBEILLE") && $"{dr["TYPE", DataRowVersion.Original]}" != "Corbeille")
             {
-                var e = (string?)General.Isnull(dr["TYPE", DataRowVersion.Original], "") ?? "";
-                if (!(bool)(GetDataScalar($"SELECT ISNULL(STOP_CORBEILLE, 0) FROM FLUX_TYPE WHERE FLUX_TYPE = '{e.Replace("'", "''")}'") ?? false))
+                var fluxType = (string?)General.Isnull(dr["TYPE", DataRowVersion.Original], "") ?? "";
+                if (!(bool)(GetDataScalar($"SELECT ISNULL(STOP_CORBEILLE, 0) FROM FLUX_TYPE WHERE FLUX_TYPE = '{fluxType.Replace("'", "''")}'") ?? false))
                     if ((int)(GetDataScalar($"SELECT COUNT(*) FROM ET_GLOBAL E INNER JOIN LG_GLOBALE L ON E.ID = L.ID_ET INNER JOIN LG_GLOBALE LL ON L.PREDECESSEUR = LL.ID WHERE E.ID = '{dr["ID", DataRowVersion.Original].ToString()!.Replace("'", "''")}'") ?? 0) == 0)
                         if ((int)(GetDataScalar($"SELECT COUNT(*) FROM ET_GLOBAL E INNER JOIN LG_GLOBALE L ON E.ID = L.ID_ET INNER JOIN LG_GLOBALE LL ON L.ID = LL.PREDECESSEUR WHERE E.ID = '{dr["ID", DataRowVersion.Original].ToString()!.Replace("'", "''")}'") ?? 0) == 0)
                             if ((int)(GetDataScalar($"SELECT COUNT(*) FROM ET_GLOBAL E INNER JOIN ET_GLOBAL EE ON E.REF_INTERNE = EE.REF_DEPART WHERE E.ID = '{dr["ID", DataRowVersion.Original].ToString()!.Replace("'", "''")}'") ?? 0) == 0)
@@ -410,42 +408,42 @@ public class PolyData
         var identityColumn = "";
         var cn = new SqlConnection(ConnectionString);
         var cmd = new SqlCommand {Connection = cn, CommandTimeout = 0};
-        foreach (DataColumn i in dtMain.Columns)
+        foreach (DataColumn dc in dtMain.Columns)
         {
-            if (i.AutoIncrement) identityColumn = i.ColumnName;
+            if (dc.AutoIncrement) identityColumn = dc.ColumnName;
             // Identity and read-only columns of the main table are never written. Columns that are
             // absent from the query result are skipped as well.
-            if (i is not { AutoIncrement: false, ReadOnly: false } || !dt.Columns.Contains(i.ColumnName)) continue;
+            if (dc is not { AutoIncrement: false, ReadOnly: false } || !dt.Columns.Contains(dc.ColumnName)) continue;
             if (dr.RowState == DataRowState.Added)
             {
-                strSql1 = strSql1 + "[" + i.ColumnName + "],";
-                if (dr[i.ColumnName] == DBNull.Value)
+                strSql1 = strSql1 + "[" + dc.ColumnName + "],";
+                if (dr[dc.ColumnName] == DBNull.Value)
                 {
                     // In an insert, a null creation date or creator is filled on the server with
                     // GETDATE() or USER. Other null columns get NULL.
-                    if (i.ColumnName == "DATE_CREATION") strSql2 += "GETDATE()" + ",";
-                    else if (i.ColumnName == "CREATEUR") strSql2 += "USER" + ",";
+                    if (dc.ColumnName == "DATE_CREATION") strSql2 += "GETDATE()" + ",";
+                    else if (dc.ColumnName == "CREATEUR") strSql2 += "USER" + ",";
                     else strSql2 += "NULL,";
                 }
                 else
                 {
-                    var cmdParam = new SqlParameter("@" + i.ColumnName, General.GetSQLType(dr, i));
+                    var cmdParam = new SqlParameter("@" + dc.ColumnName, General.GetSQLType(dr, dc));
                     cmd.Parameters.Add(cmdParam);
-                    strSql2 = strSql2 + "@" + i.ColumnName + ",";
+                    strSql2 = strSql2 + "@" + dc.ColumnName + ",";
                 }
             }
-            else if (i.ColumnName == "DATE_MODIFICATION") strSql2 = strSql2 + "[" + i.ColumnName + "]=GETDATE()" + ",";
-            else if (i.ColumnName == "CREATEUR_MODIFICATION") strSql2 = strSql2 + "[" + i.ColumnName + "]=USER,";
-            else if (General.Isnull(dr[i.ColumnName, DataRowVersion.Current], "")!.ToString() != General.Isnull(dr[i.ColumnName, DataRowVersion.Original], "")!.ToString()
-                     || General.IsBytesChanged(i, dr) || i.ColumnName == fieldUpdate || fieldUpdate == "*")
+            else if (dc.ColumnName == "DATE_MODIFICATION") strSql2 = strSql2 + "[" + dc.ColumnName + "]=GETDATE()" + ",";
+            else if (dc.ColumnName == "CREATEUR_MODIFICATION") strSql2 = strSql2 + "[" + dc.ColumnName + "]=USER,";
+            else if (General.Isnull(dr[dc.ColumnName, DataRowVersion.Current], "")!.ToString() != General.Isnull(dr[dc.ColumnName, DataRowVersion.Original], "")!.ToString()
+                     || General.IsBytesChanged(dc, dr) || dc.ColumnName == fieldUpdate || fieldUpdate == "*")
             {
-                strSql2 = strSql2 + "[" + i.ColumnName + "]=";
-                if (dr[i.ColumnName] == DBNull.Value) strSql2 += "NULL,";
+                strSql2 = strSql2 + "[" + dc.ColumnName + "]=";
+                if (dr[dc.ColumnName] == DBNull.Value) strSql2 += "NULL,";
                 else
                 {
-                    var cmdParam = new SqlParameter("@" + i.ColumnName, General.GetSQLType(dr, i));
+                    var cmdParam = new SqlParameter("@" + dc.ColumnName, General.GetSQLType(dr, dc));
                     cmd.Parameters.Add(cmdParam);
-                    strSql2 = strSql2 + "@" + i.ColumnName + ",";
+                    strSql2 = strSql2 + "@" + dc.ColumnName + ",";
                 }
             }
         }
@@ -601,19 +599,19 @@ public class PolyData
 
     private void FillPolyDataCumul(DataTable dt)
     {
-        foreach (DataColumn i in dt.Columns)
+        foreach (DataColumn dc in dt.Columns)
         {
-            var s = i.ColumnName.ToLower();
+            var s = dc.ColumnName.ToLower();
             if (!s.StartsWith("polydata_")) continue;
-            i.ReadOnly = false;
+            dc.ReadOnly = false;
             s = s[9..];
             // The name after "polydata_" is parsed here. For "polydata_cumul_MONTANT", s is
             // "cumul_montant", the source is "montant", the total goes into the column itself and the
             // sum runs from the first row down.
             // Any other seven-character prefix is skipped the same way, and the sum runs from the
             // last row up.
-            FillPolyDataCumul(dt, s[((s.StartsWith("cumul_") ? 6 : 7))..], i.ColumnName, !s.StartsWith("cumul_"));
-            i.ReadOnly = true;
+            FillPolyDataCumul(dt, s[((s.StartsWith("cumul_") ? 6 : 7))..], dc.ColumnName, !s.StartsWith("cumul_"));
+            dc.ReadOnly = true;
         }
     }
 
@@ -653,7 +651,7 @@ public class PolyData
         if (dc == null) return false;
         var numericTypes = new[] { typeof(Single), typeof(Double), typeof(Decimal),
             typeof(Byte), typeof(Int16), typeof(Int32), typeof(Int64)};
-        return ((IList)numericTypes).Contains(dc.DataType);
+        return numericTypes.Contains(dc.DataType);
     }
 
     private string SQLError(SqlException ex, string sql, bool warning = false)
@@ -678,8 +676,8 @@ public class PolyData
         {
             if (dr.Table.ExtendedProperties["TableMain"] is not DataTable dt) return "";
             var whereClause = " WHERE ";
-            foreach (DataColumn i in dt.PrimaryKey)
-                whereClause = whereClause + "[" + i.ColumnName + "]" + General.ProtoTypedata(i, dr[i.ColumnName, dr.RowState == DataRowState.Added ? DataRowVersion.Current : DataRowVersion.Original], false) + " AND ";
+            foreach (DataColumn dc in dt.PrimaryKey)
+                whereClause = whereClause + "[" + dc.ColumnName + "]" + General.ProtoTypedata(dc, dr[dc.ColumnName, dr.RowState == DataRowState.Added ? DataRowVersion.Current : DataRowVersion.Original], false) + " AND ";
             // A main table with no primary key yields "", and callers treat that as NoPrimaryKey.
             if (whereClause == " WHERE ") return "";
             // Removes the final " AND ", which is 5 characters.
@@ -735,8 +733,8 @@ public class PolyData
 
     public string PassWord()
     {
-        var params1 = (ConnectionString ?? "").Split(";");
-        foreach (var param in params1)
+        var parameters = (ConnectionString ?? "").Split(";");
+        foreach (var param in parameters)
             if (param.StartsWith("password=", StringComparison.CurrentCultureIgnoreCase))
                 return param[9..];
         return "";
