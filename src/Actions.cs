@@ -144,15 +144,15 @@ namespace PridaRen
 
                 DataTable dtp = TablesDefinition.GetPolyReportParams();
                 // Only the part before the first '¥' holds the report parameters.
-                string[] Params = $"{dr["PARAMETERS"]}".Split('¥');
+                string[] Params = $"{dr["PARAMETERS"]}".Split(General.SepLine);
                 General.LoadDatatableWithStringValue(dtp, Params[0]);
                 DataRow drp = dtp.Rows[0];
 
-                string Filter = $"{drp[1]}";
+                string Filter = $"{drp["FILTER"]}";
                 string PdfName = $"{drp["PDFNAME"]}";
-                if ($"{drp[2]}" != "")
+                if ($"{drp["DISPATCH"]}" != "")
                 {
-                    DataTable dt = Pold.GetDataQuery($"{drp[2]}", "", false, false, false);
+                    DataTable dt = Pold.GetDataQuery($"{drp["DISPATCH"]}", "", false, false, false);
                     if (dt == null) return "";
                     bool IsExport = $"{drp["TYPE"]}".StartsWith("export", StringComparison.InvariantCultureIgnoreCase);
                     int NbCol = dt.Columns.Count;
@@ -160,29 +160,29 @@ namespace PridaRen
                     // when exporting and the recipient otherwise; columns 2 to 10 override
                     // subject, body, PDF name, CC, BCC, sender, copy, attachments and merge only
                     // when the query returns that many columns.
-                    foreach (DataRow dt1 in dt.Rows)
+                    foreach (DataRow dispatchRow in dt.Rows)
                     {
                         if (IsExport)
-                            drp["PDFNAME"] = dt1[1];
+                            drp["PDFNAME"] = dispatchRow[1];
                         else
                         {
-                            drp["EMAIL"] = dt1[1];
+                            drp["EMAIL"] = dispatchRow[1];
                             // A missing or empty fifth column keeps the PDF name from the parameters
                             // instead of blanking it.
-                            drp["PDFNAME"] = NbCol < 5 || $"{dt1[4]}" == "" ? PdfName : dt1[4];
+                            drp["PDFNAME"] = NbCol < 5 || $"{dispatchRow[4]}" == "" ? PdfName : dispatchRow[4];
                         }
-                        if (NbCol > 2) drp["SUBJECT"] = dt1[2];
-                        if (NbCol > 3) drp["BODY"] = dt1[3];
-                        if (NbCol > 5) drp["CC"] = dt1[5];
-                        if (NbCol > 6) drp["CCI"] = dt1[6];
-                        if (NbCol > 7) drp["MAILFROM"] = dt1[7];
-                        if (NbCol > 8) drp["COPY_PDF"] = dt1[8];
-                        if (NbCol > 9) drp["ATTACH"] = dt1[9];
-                        if (NbCol > 10) drp["FUSION"] = dt1[10];
+                        if (NbCol > 2) drp["SUBJECT"] = dispatchRow[2];
+                        if (NbCol > 3) drp["BODY"] = dispatchRow[3];
+                        if (NbCol > 5) drp["CC"] = dispatchRow[5];
+                        if (NbCol > 6) drp["CCI"] = dispatchRow[6];
+                        if (NbCol > 7) drp["MAILFROM"] = dispatchRow[7];
+                        if (NbCol > 8) drp["COPY_PDF"] = dispatchRow[8];
+                        if (NbCol > 9) drp["ATTACH"] = dispatchRow[9];
+                        if (NbCol > 10) drp["FUSION"] = dispatchRow[10];
 
                         // The row's first column replaces "{dispatch}" in the filter, with single
                         // quotes doubled so the value stays inside a SQL string literal.
-                        drp["FILTER"] = Filter.Replace("{dispatch}", $"{dt1[0]}".Replace("'", "''"), StringComparison.InvariantCultureIgnoreCase);
+                        drp["FILTER"] = Filter.Replace("{dispatch}", $"{dispatchRow[0]}".Replace("'", "''"), StringComparison.InvariantCultureIgnoreCase);
                         // Without a name every dispatched report would share one file, so each
                         // gets a unique name under temp.
                         if ($"{drp["PDFNAME"]}" == "") drp["PDFNAME"] = $"temp\\{Guid.NewGuid()}";
@@ -255,7 +255,7 @@ namespace PridaRen
                     // Pièce-jointe
                     if ($"{drp["ATTACH"]}" != "")
                     {
-                        foreach (string s in $"{drp["ATTACH"]}".Split('¥'))
+                        foreach (string s in $"{drp["ATTACH"]}".Split(General.SepLine))
                         {
                             Attachment = [.. Attachment, s];
                         }
@@ -285,7 +285,7 @@ namespace PridaRen
                         {
                             // The folder is everything before the last backslash; a name with no
                             // backslash makes the range invalid and the row is logged and skipped.
-                            string Path = Filename[..Filename.LastIndexOf('\\')];
+                            string folder = Filename[..Filename.LastIndexOf('\\')];
                             // Only the last segment is cleaned of invalid characters, so the
                             // folder part is used as stored.
                             Filename = Filename[(Filename.LastIndexOf('\\') + 1)..]
@@ -302,13 +302,13 @@ namespace PridaRen
                                 // With no extension the image is saved as JPEG.
                                 filename_ext = ".jpg";
                             }
-                            Filename = Path + @"\" + Filename;
+                            Filename = folder + @"\" + Filename;
                             using System.Drawing.Image image = General.GetImageFromBytes((byte[])dr["IMAGE"]);
                             if (image != null)
                             {
-                                if (!Directory.Exists(Path))
+                                if (!Directory.Exists(folder))
                                 {
-                                    Directory.CreateDirectory(Path);
+                                    Directory.CreateDirectory(folder);
                                 }
                                 int x = 1;
                                 string tName = Filename;
