@@ -137,10 +137,10 @@ namespace PridaRen
                 return;
             }
 
-            var dataSet1 = new DataSet();
-            dataSet1.ReadXml(fileLocal, XmlReadMode.Auto);
+            var dataSet = new DataSet();
+            dataSet.ReadXml(fileLocal, XmlReadMode.Auto);
 
-            foreach (DataTable dtXml in dataSet1.Tables)
+            foreach (DataTable dtXml in dataSet.Tables)
             {
                 var dtSchema = General.Pold.GetDataQuery("SELECT * FROM " + dtXml.TableName, dtXml.TableName, false, true);
                 if (dtSchema != null)
@@ -187,10 +187,10 @@ namespace PridaRen
             {
                 string id;
                 string table;
-                var now = new FileInfo(fileLocal).LastWriteTime.ToString();
-                if (General.Pold.GetConfig("Update_Polymorphe") != now)
+                var lastWrite = new FileInfo(fileLocal).LastWriteTime.ToString();
+                if (General.Pold.GetConfig("Update_Polymorphe") != lastWrite)
                 {
-                    General.Pold.SetConfig("Update_Polymorphe", now);
+                    General.Pold.SetConfig("Update_Polymorphe", lastWrite);
                     XmlDocument xmldoc = new();
                     xmldoc.LoadXml(File.ReadAllText(fileLocal));
                     if (xmldoc.ChildNodes[0] is XmlElement xml)

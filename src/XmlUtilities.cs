@@ -60,9 +60,9 @@ namespace PridaRen
             xml.Save(writer);
             writer.Close();
             var xmlFile = File.ReadAllText(filePath);
-            var xmlFile2 = xmlFile[(xmlFile.IndexOf(Environment.NewLine) + Environment.NewLine.Length)..];
+            var xmlBody = xmlFile[(xmlFile.IndexOf(Environment.NewLine) + Environment.NewLine.Length)..];
             File.Delete(filePath);
-            return xmlFile2;
+            return xmlBody;
         }
 
 
@@ -79,9 +79,9 @@ namespace PridaRen
             xml.Save(writer);
             writer.Close();
             var xmlFile = File.ReadAllText(filePath);
-            var xmlFile2 = xmlFile[(xmlFile.IndexOf("?>") + 2)..];
+            var xmlBody = xmlFile[(xmlFile.IndexOf("?>") + 2)..];
             File.Delete(filePath);
-            return xmlFile2;
+            return xmlBody;
         }
 
 
