@@ -75,12 +75,11 @@ namespace PridaRen
         /// </summary>
         public static FtpClient GetNewFtpClient(string ftp, string user, string password)
         {
-            var client = new FtpClient
+            return new FtpClient
             {
                 Host = ftp[..ftp.IndexOf('/')],
                 Credentials = new NetworkCredential(user, password)
             };
-            return client;
         }
     }
 }

@@ -28,7 +28,7 @@ namespace PridaRen
                 // The body format is picked from the first characters of the text: "{\rtf1" gives
                 // rich text, '<' gives HTML, and anything else gives plain text. A null body
                 // throws here and comes back as "ERR:".
-                if (body.StartsWith(@"{\rtf1"))
+                if (body.StartsWith(General.RTFStart))
                     msg.Body = new TextPart(MimeKit.Text.TextFormat.RichText) { Text = body };
                 else if (body.StartsWith('<'))
                     msg.Body = new TextPart(MimeKit.Text.TextFormat.Html) { Text = body };
@@ -121,9 +121,8 @@ namespace PridaRen
                                 break;
                             }
                         var sent = imapClient.GetFolder(MailKit.SpecialFolder.Sent);
-                        var seen = MailKit.MessageFlags.Seen;
                         // The copy is stored with the Seen flag so it does not show as unread.
-                        sent.Append(new MailKit.AppendRequest(msg, seen));
+                        sent.Append(new MailKit.AppendRequest(msg, MailKit.MessageFlags.Seen));
                         imapClient.Disconnect(true);
                     }
                     catch (Exception ex)

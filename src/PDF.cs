@@ -21,7 +21,7 @@ namespace PridaRen
         /// <summary>
         /// Fonction de génération d'un fichier de document PDF/A
         /// </summary>
-        /// <param name="filename">Nom du fichier qui doit être b finalisé</param>
+        /// <param name="filename">Nom du fichier qui doit être finalisé</param>
         /// <param name="pdfa">Indique la génération d'un PDF/A</param>
         /// <param name="title">Titre du document PDF/A</param>
         /// <param name="author">Auteur du document PDF/A</param>
@@ -53,7 +53,7 @@ namespace PridaRen
         /// <summary>
         /// Fonction de finalisation d'un document PDF/A
         /// </summary>
-        /// <param name="filename">Nom du fichier qui doit être b finalisé</param>
+        /// <param name="filename">Nom du fichier qui doit être finalisé</param>
         /// <param name="pdfa">Indique la génération d'un PDF/A</param>
         /// <param name="title">Titre du document PDF/A</param>
         /// <param name="author">Auteur du document PDF/A</param>
@@ -119,7 +119,7 @@ namespace PridaRen
         /// <summary>
         /// Fusion de documents dans un PDF
         /// </summary>
-        /// <param name="filename">Nom du fichier qui doit être b finalisé</param>
+        /// <param name="filename">Nom du fichier qui doit être finalisé</param>
         /// <param name="documents">Nom des fichiers PDF à fusionner</param>
         public static void MergePDFFiles(string filename, string[] documents)
         {
@@ -179,8 +179,7 @@ namespace PridaRen
 
 
                     fileSpecs.Add(fileSpec.GetPdfObject().GetIndirectReference());
-                    var af = fileSpecs;
-                    pdfDocument.GetCatalog().Put(new PdfName("AF"), af);
+                    pdfDocument.GetCatalog().Put(new PdfName("AF"), fileSpecs);
 
                 }
             }

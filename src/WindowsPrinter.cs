@@ -12,8 +12,7 @@ namespace PridaRen
         {
             try
             {
-                byte[] docMode = printerSettings.GetDevModeData();
-                return docMode;
+                return printerSettings.GetDevModeData();
             }
             catch
             {
